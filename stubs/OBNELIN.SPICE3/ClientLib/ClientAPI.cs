@@ -1,0 +1,37 @@
+// Stand-in for the maker's client library: connects to the in-memory stand-in card
+// (StandInCard) instead of a real one. Only loopback hosts on the card's port are answered.
+using System;
+using System.Linq;
+using System.Net;
+
+namespace OBNELIN.SPICE3.ClientLib;
+
+public partial class ClientAPI
+{
+    public const int DefaultPort = 49374;
+
+    internal StandInCard Card { get; private set; }
+
+    public bool Connected => Card != null;
+
+    public void Connect(string host, int port)
+    {
+        var addresses = IPAddress.TryParse(host, out var ip) ? new[] { ip } : Dns.GetHostAddresses(host);
+        if (port != DefaultPort || !addresses.Any(IPAddress.IsLoopback))
+            throw new TimeoutException($"No SP-ICE-3 card answered at {host}:{port}.");
+        Card = StandInCard.Instance;
+    }
+
+    public void Disconnect() => Card = null;
+
+    internal StandInCard ConnectedCard => Card ?? throw new InvalidOperationException("Not connected to an SP-ICE-3 card.");
+
+    public static CardInfo[] Discover()
+        => new[] { new CardInfo(IPAddress.Loopback, StandInCard.Instance.SerialNumber) };
+
+    public static CardInfo[] DiscoverByPinging(int from, int to, int retries = 2, int timeout = 1000, int interval = 1000)
+    {
+        int n = StandInCard.Instance.SerialRangeNumber;
+        return n >= from && n <= to ? Discover() : new CardInfo[0];
+    }
+}
