@@ -219,6 +219,8 @@ namespace SPICE3PowerCalibrator
             _powerCalibrator.OpenFile(fileName);
             NotifyPropertyChanged(nameof(NominalPower));
             NotifyPropertyChanged(nameof(SizeInput));
+            NotifyPropertyChanged(nameof(PowerScaleMin));
+            NotifyPropertyChanged(nameof(PowerScaleMax));
             UpdateGrid();
         }
 

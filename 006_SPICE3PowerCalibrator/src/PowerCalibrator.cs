@@ -184,10 +184,14 @@ namespace SPICE3PowerCalibrator
                 {
                     Measurements[i].Actual = Math.Round(recreated[1024 * i / (SizeInput - 1)] * NominalPower / _maxValue, 2);
                 }
-                MError.Show("Data will be recreated and may not be identical with the original data.", "Header not found");
+                ShowNotice("Data will be recreated and may not be identical with the original data.", "Header not found");
             }
             CalculateCurve();
         }
+
+        // Kept apart from OpenFile, so reading a file loads no WPF assembly until a notice is shown.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void ShowNotice(string text, string caption) => MError.Show(text, caption);
 
         public void Save(string fileName)
         {

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace SPICE3Tools.Tests;
 
+[Collection("Console")]
 public class IPCalcTests
 {
     static string Run(params string[] args)
