@@ -126,7 +126,7 @@ namespace BitmapMarker
                 if (_RiseTime == value) return;
                 // The unchanged-value check comes first, so reassigning the current value never
                 // throws.
-                if (value < 0.0) throw new ArgumentException(String.Format("Illegal rise time '{0}: it must be 0.0 or greater", value));
+                if (value < 0.0) throw new ArgumentException(String.Format("Illegal rise time '{0}': it must be 0.0 or greater", value));
                 _RiseTime = value;
                 OnPropertyChanged("RiseTime");
             }
@@ -138,7 +138,7 @@ namespace BitmapMarker
             set
             {
                 if (_FallTime == value) return;
-                if (value < 0.0) throw new ArgumentException(String.Format("Illegal fall time '{0}: it must be 0.0 or greater", value));
+                if (value < 0.0) throw new ArgumentException(String.Format("Illegal fall time '{0}': it must be 0.0 or greater", value));
                 _FallTime = value;
                 OnPropertyChanged("FallTime");
             }
@@ -342,7 +342,7 @@ namespace BitmapMarker
             {
                 if (_PowerScale == value) return;
                 // The range is inclusive at both ends.
-                if (value < 0.0 || value > 100.0) throw new ArgumentException(String.Format("Illegal power scale '{0}: it must be within 0.0 and 100.0", value));
+                if (value < 0.0 || value > 100.0) throw new ArgumentException(String.Format("Illegal power scale '{0}': it must be within 0.0 and 100.0", value));
                 _PowerScale = value;
                 OnPropertyChanged("PowerScale");
             }

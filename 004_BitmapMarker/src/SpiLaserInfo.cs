@@ -28,11 +28,13 @@ namespace BitmapMarker
         {
             get { return _LaserStatus; }
             // Stamps LastUpdated with local time in general date format on every assignment, even
-            // of the same value. No change notification is raised here.
+            // of the same value. An empty name tells bindings that the status, the flags read from
+            // it and LastUpdated have all changed.
             set
             {
                 _LaserStatus = value;
                 LastUpdated = DateTime.Now.ToString("G");
+                OnPropertyChanged(String.Empty);
             }
         }
 

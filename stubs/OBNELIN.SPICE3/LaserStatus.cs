@@ -1,0 +1,12 @@
+// Stand-in for the maker's library type: the laser's status bits as the card reports them.
+using System;
+
+namespace OBNELIN.SPICE3;
+
+[Flags]
+public enum LaserStatus
+{
+    PILOT_ON = 1 << 0,
+    LASER_ARMED = 1 << 1,
+    ALARM = 1 << 2,
+}
