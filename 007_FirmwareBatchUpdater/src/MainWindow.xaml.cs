@@ -36,6 +36,12 @@ namespace FirmwareBatchUpdater
 
         #region Event Handlers
 
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Opening the window creates the view model, which starts the first discovery.
+            _ = ViewModel;
+        }
+
         private void ButtonOpenFirmwareFile_Click(object sender, RoutedEventArgs e)
         {
             OpenFirmware();

@@ -97,7 +97,7 @@ namespace FirmwareBatchUpdater.Lib
 
         public static bool TryParse (string versionText, out FirmwareVersion firmwareVersion) {
             // Group 1 is the dotted number, group 4 any trailing text, which marks the version as
-            // Release.
+            // Nightly rather than a release.
             var match = rgxVersion.Match(versionText);
 
             if ( !match.Success ) {
@@ -109,7 +109,7 @@ namespace FirmwareBatchUpdater.Lib
             // part; then Version stays null and no features are derived.
             System.Version version = match.Success && System.Version.TryParse(match.Groups[1].Value, out var v) ? v : null;
             var type = match.Groups[4].Value;
-            firmwareVersion = new FirmwareVersion(version, versionText, string.IsNullOrEmpty(type) ? FirmwareFeatures.None : FirmwareFeatures.Release);
+            firmwareVersion = new FirmwareVersion(version, versionText, string.IsNullOrEmpty(type) ? FirmwareFeatures.None : FirmwareFeatures.Nightly);
             return true;
         }
         public bool HasFeature (FirmwareFeatures feature)

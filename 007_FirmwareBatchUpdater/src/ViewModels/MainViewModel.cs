@@ -335,6 +335,7 @@ namespace FirmwareBatchUpdater.ViewModels
 
             // discover connected cards
             var updatedCards = new HashSet<CardViewModel>();
+            var unknown = new List<CardInfo>();
             // Ping discovery is bounded by the given range and gets a shorter timeout than a
             // broadcast.
             var timeout = TimeSpan.FromSeconds(byPing ? 10 : 30);
@@ -349,7 +350,6 @@ namespace FirmwareBatchUpdater.ViewModels
                     System.Threading.ThreadPriority.BelowNormal,
                     nameof(DiscoverAsync)).ConfigureAwait(false);
 
-                var unknown = new List<CardInfo>();
                 foreach (var ci in response)
                 {
                     if (Spice3Serial.TryParse(ci.SerialNumber, out var serial))
@@ -397,7 +397,9 @@ namespace FirmwareBatchUpdater.ViewModels
             foreach (var card in updatedCards.Where(c => !c.IsUploading))
                 card.TryLoginAsync();
 
-            Message = "Ready";
+            // "Ready" would hide the report of unrecognised cards.
+            if (unknown.Count == 0)
+                Message = "Ready";
         }
 
         bool IsUpdateValid(out HtmlUploadFile file, out CardViewModel[] cards)
