@@ -123,6 +123,7 @@ public class FirmwareBatchUpdaterTests
         // The stand-in card takes its serial once per application domain, so a fresh domain gets
         // one that no SP-ICE-3 has, while this domain's card keeps its own.
         ClientAPI.Discover();
+        var serial = Environment.GetEnvironmentVariable("SPICE3_STANDIN_SERIAL");
         Environment.SetEnvironmentVariable("SPICE3_STANDIN_SERIAL", "XP300042");
         var domain = AppDomain.CreateDomain(nameof(UnrecognisedSerialsStayReported), null, AppDomain.CurrentDomain.SetupInformation);
         try
@@ -132,7 +133,7 @@ public class FirmwareBatchUpdaterTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("SPICE3_STANDIN_SERIAL", null);
+            Environment.SetEnvironmentVariable("SPICE3_STANDIN_SERIAL", serial);
             AppDomain.Unload(domain);
         }
     }
