@@ -8,44 +8,6 @@ namespace SPICE3Config
   using System.IO;
   using OBNELIN.SPICE3.Utils.FileHandling;
 
-  /// <summary>
-  /// Section to be included in the configuration set file.
-  /// </summary>
-  [Flags]
-  public enum ConfigSections
-  {
-    /// <summary>
-    /// Each section is one bit (Scanner 1 up to System 128), so any mix can be stored in one value;
-    /// a value of 0 means nothing is selected.
-    /// </summary>
-    Scanner = 1,
-    Laser = Scanner << 1,
-    Process = Laser << 1,
-    MotF = Process << 1,
-    Ports = MotF << 1,
-    Spi = Ports << 1,
-    QuadratureDecoder = Spi << 1,
-    System = QuadratureDecoder << 1,
-  }
-
-  /// <summary>
-  /// Ports to be included in the configuration set file.
-  /// </summary>
-  [Flags]
-  public enum ConfigPorts
-  {
-    /// <summary>
-    /// One bit per port, PortA 1 up to LaserOut 64; all seven selected gives 127.
-    /// </summary>
-    PortA = 1,
-    PortB = PortA << 1,
-    PortC = PortB << 1,
-    PortD = PortC << 1,
-    PortE = PortD << 1,
-    LaserIn = PortE << 1,
-    LaserOut = LaserIn << 1
-  }
-
   public partial class ConfigDialog : Window
   {
     /// <summary>

@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using OBNELIN.MsgPack.Rpc;
 
 namespace OBNELIN.SPICE3.ClientLib;
 
@@ -25,6 +26,22 @@ public partial class ClientAPI
     public void Disconnect() => Card = null;
 
     internal StandInCard ConnectedCard => Card ?? throw new InvalidOperationException("Not connected to an SP-ICE-3 card.");
+
+    /// <summary>Runs a request on the connected card; what fails there comes back as a remote error.</summary>
+    internal T Call<T>(Func<StandInCard, T> request)
+    {
+        var card = ConnectedCard;
+        try
+        {
+            return request(card);
+        }
+        catch (Exception ex)
+        {
+            throw new RpcRemoteException(ex);
+        }
+    }
+
+    internal void Call(Action<StandInCard> request) => Call<object>(card => { request(card); return null; });
 
     public static CardInfo[] Discover()
         => new[] { new CardInfo(IPAddress.Loopback, StandInCard.Instance.SerialNumber) };

@@ -1,0 +1,21 @@
+// Stand-in for the maker's client library: the scanner configuration of the stand-in card.
+namespace OBNELIN.SPICE3.ClientLib;
+
+public partial class ClientAPI
+{
+    ScannerAPI _Scanner;
+    public ScannerAPI Scanner => _Scanner ??= new ScannerAPI(this);
+}
+
+public class ScannerAPI
+{
+    readonly ClientAPI _Client;
+
+    internal ScannerAPI(ClientAPI client)
+    {
+        _Client = client;
+    }
+
+    public ScannerConfig GetConfig() => _Client.Call(card => StandInCard.Copy(card.State<Setting<ScannerConfig>>().Active));
+    public void SetConfig(ScannerConfig config) => _Client.Call(card => card.State<Setting<ScannerConfig>>().Active = StandInCard.Copy(config));
+}
