@@ -43,6 +43,11 @@ public partial class ClientAPI
 
     internal void Call(Action<StandInCard> request) => Call<object>(card => { request(card); return null; });
 
+    /// <summary>A copy of the card's setting of this type; setting or storing it also goes by copy.</summary>
+    internal T GetSetting<T>() where T : new() => Call(card => StandInCard.Copy(card.State<Setting<T>>().Active));
+    internal void SetSetting<T>(T value) where T : new() => Call(card => card.State<Setting<T>>().Active = StandInCard.Copy(value));
+    internal void StoreSetting<T>() where T : new() => Call(card => card.State<Setting<T>>().Store());
+
     public static CardInfo[] Discover()
         => new[] { new CardInfo(IPAddress.Loopback, StandInCard.Instance.SerialNumber) };
 

@@ -20,9 +20,9 @@ public class LaserAPI
         _Client = client;
     }
 
-    public LaserConfig GetConfig() => _Client.Call(card => StandInCard.Copy(card.State<Setting<LaserConfig>>().Active));
-    public void SetConfig(LaserConfig config) => _Client.Call(card => card.State<Setting<LaserConfig>>().Active = StandInCard.Copy(config));
-    public void StoreConfig() => _Client.Call(card => card.State<Setting<LaserConfig>>().Store());
+    public LaserConfig GetConfig() => _Client.GetSetting<LaserConfig>();
+    public void SetConfig(LaserConfig config) => _Client.SetSetting(config);
+    public void StoreConfig() => _Client.StoreSetting<LaserConfig>();
 
     public uint[] GetPowerCalibration(PowerChannels channel)
         => _Client.Call(card => card.State<PowerCalibrations>().Active(channel).ToArray());

@@ -16,6 +16,6 @@ public class ProcessAPI
         _Client = client;
     }
 
-    public ProcessVariables GetVariables() => _Client.Call(card => StandInCard.Copy(card.State<Setting<ProcessVariables>>().Active));
-    public void SetVariables(ProcessVariables variables) => _Client.Call(card => card.State<Setting<ProcessVariables>>().Active = StandInCard.Copy(variables));
+    public ProcessVariables GetVariables() => _Client.GetSetting<ProcessVariables>();
+    public void SetVariables(ProcessVariables variables) => _Client.SetSetting(variables);
 }

@@ -16,6 +16,6 @@ public class ScannerAPI
         _Client = client;
     }
 
-    public ScannerConfig GetConfig() => _Client.Call(card => StandInCard.Copy(card.State<Setting<ScannerConfig>>().Active));
-    public void SetConfig(ScannerConfig config) => _Client.Call(card => card.State<Setting<ScannerConfig>>().Active = StandInCard.Copy(config));
+    public ScannerConfig GetConfig() => _Client.GetSetting<ScannerConfig>();
+    public void SetConfig(ScannerConfig config) => _Client.SetSetting(config);
 }

@@ -24,5 +24,5 @@ public class SystemAPI
     public string GetOSVersion() => _Client.Call(card => card.OSVersion);
     public OperatingState GetOperatingState() => _Client.Call(card => card.OperatingState);
 
-    public SystemConfig GetConfig() => _Client.Call(card => StandInCard.Copy(card.State<Setting<SystemConfig>>().Active));
+    public SystemConfig GetConfig() => _Client.GetSetting<SystemConfig>();
 }
