@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using OBNELIN.MsgPack.Rpc;
 
 namespace OBNELIN.SPICE3.ClientLib;
 
@@ -25,6 +26,27 @@ public partial class ClientAPI
     public void Disconnect() => Card = null;
 
     internal StandInCard ConnectedCard => Card ?? throw new InvalidOperationException("Not connected to an SP-ICE-3 card.");
+
+    /// <summary>Runs a request on the connected card; what fails there comes back as a remote error.</summary>
+    internal T Call<T>(Func<StandInCard, T> request)
+    {
+        var card = ConnectedCard;
+        try
+        {
+            return request(card);
+        }
+        catch (Exception ex)
+        {
+            throw new RpcRemoteException(ex);
+        }
+    }
+
+    internal void Call(Action<StandInCard> request) => Call<object>(card => { request(card); return null; });
+
+    /// <summary>A copy of the card's setting of this type; setting or storing it also goes by copy.</summary>
+    internal T GetSetting<T>() where T : new() => Call(card => StandInCard.Copy(card.State<Setting<T>>().Active));
+    internal void SetSetting<T>(T value) where T : new() => Call(card => card.State<Setting<T>>().Active = StandInCard.Copy(value));
+    internal void StoreSetting<T>() where T : new() => Call(card => card.State<Setting<T>>().Store());
 
     public static CardInfo[] Discover()
         => new[] { new CardInfo(IPAddress.Loopback, StandInCard.Instance.SerialNumber) };
