@@ -218,6 +218,9 @@ namespace SPICE3Diagnostics
 
                 cb03.IsChecked = false;
                 cb03.IsEnabled = false;
+
+                cb05.IsChecked = false;
+                cb05.IsEnabled = false;
             }
 
             // Head 1 is queried only when the format has more than one head.

@@ -9,4 +9,5 @@ public enum LaserStatus
     PILOT_ON = 1 << 0,
     LASER_ARMED = 1 << 1,
     ALARM = 1 << 2,
+    LASER_ON = 1 << 3,
 }

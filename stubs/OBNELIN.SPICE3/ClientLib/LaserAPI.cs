@@ -1,5 +1,5 @@
-// Stand-in for the maker's client library: the laser configuration and the power calibration
-// tables of the stand-in card.
+// Stand-in for the maker's client library: the laser configuration, status and the power
+// calibration tables of the stand-in card.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -36,6 +36,18 @@ public class LaserAPI
     /// <summary>Puts the card's starting table back in place of the channel's table.</summary>
     public void CreatePowerCalibration(PowerChannels channel)
         => _Client.Call(card => card.State<PowerCalibrations>().Tables[channel] = PowerCalibrations.Linear());
+
+    public void ArmLaser(bool arm) => _Client.Call(card => card.State<LaserState>().Switch(LaserStatus.LASER_ARMED, arm));
+    public void EnablePilot(bool enable) => _Client.Call(card => card.State<LaserState>().Switch(LaserStatus.PILOT_ON, enable));
+}
+
+/// <summary>The laser's status bits, and the pulses it has fired.</summary>
+internal class LaserState
+{
+    public LaserStatus Status;
+    public long PulsesFired;
+
+    public void Switch(LaserStatus bits, bool on) => Status = on ? Status | bits : Status & ~bits;
 }
 
 /// <summary>The power calibration table per channel, in use and stored.</summary>
