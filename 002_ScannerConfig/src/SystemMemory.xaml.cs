@@ -169,11 +169,11 @@ namespace ScannerConfig
                 }
                 try
                 {
-                    result.AppendLine(String.Format("Tilt Min: {0}", ScannerCommunication.ReadInt16(api, scs, new Address(0x2205, 0x04))));
+                    result.AppendLine(String.Format("Tilt Max: {0}", ScannerCommunication.ReadInt16(api, scs, new Address(0x2205, 0x04))));
                 }
                 catch (ScannerCommunicationException ex)
                 {
-                    result.AppendLine("Tilt Min: " + ex.Message);
+                    result.AppendLine("Tilt Max: " + ex.Message);
                 }
                 try
                 {
