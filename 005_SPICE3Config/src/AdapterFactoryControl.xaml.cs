@@ -29,16 +29,16 @@ namespace SPICE3Config
 
             // Factory mode is set before Client is assigned, so the first UI build by the child
             // controls already uses factory rules.
-            portConfigA.factoryMode = true;
+            portConfigA.FactoryMode = true;
             portAAdapter.factoryMode = true;
 
-            portConfigB.factoryMode = true;
+            portConfigB.FactoryMode = true;
             portBAdapter.factoryMode = true;
 
-            portConfigD.factoryMode = true;
+            portConfigD.FactoryMode = true;
             portDAdapter.factoryMode = true;
 
-            portConfigE.factoryMode = true;
+            portConfigE.FactoryMode = true;
             portEAdapter.factoryMode = true;
         }
 
@@ -55,23 +55,23 @@ namespace SPICE3Config
                 // reaches it, so the loads triggered by setting Client can already refresh the
                 // partner.
                 portAAdapter.Client = value;
-                portAAdapter.PortConfig = portConfigA;
-                portConfigA.AdapterConfig = portAAdapter;
+                portAAdapter.PortConfigControl = portConfigA;
+                portConfigA.AdapterSettingsControl = portAAdapter;
                 portConfigA.Client = value;
 
                 portBAdapter.Client = value;
-                portBAdapter.PortConfig = portConfigB;
-                portConfigB.AdapterConfig = portBAdapter;
+                portBAdapter.PortConfigControl = portConfigB;
+                portConfigB.AdapterSettingsControl = portBAdapter;
                 portConfigB.Client = value;
 
                 portDAdapter.Client = value;
-                portDAdapter.PortConfig = portConfigD;
-                portConfigD.AdapterConfig = portDAdapter;
+                portDAdapter.PortConfigControl = portConfigD;
+                portConfigD.AdapterSettingsControl = portDAdapter;
                 portConfigD.Client = value;
 
                 portEAdapter.Client = value;
-                portEAdapter.PortConfig = portConfigE;
-                portConfigE.AdapterConfig = portEAdapter;
+                portEAdapter.PortConfigControl = portConfigE;
+                portConfigE.AdapterSettingsControl = portEAdapter;
                 portConfigE.Client = value;
             }
         }
@@ -83,19 +83,19 @@ namespace SPICE3Config
             // ports.
             if (ports.HasFlag(ConfigPorts.PortA))
             {
-                c.Ports.Add(IOPort.PORT_A, portConfigA.Config);
+                c.Ports.Add(IOPort.PORT_A, portConfigA.PortConfig);
             }
             if (ports.HasFlag(ConfigPorts.PortB))
             {
-                c.Ports.Add(IOPort.PORT_B, portConfigB.Config);
+                c.Ports.Add(IOPort.PORT_B, portConfigB.PortConfig);
             }
             if (ports.HasFlag(ConfigPorts.PortD))
             {
-                c.Ports.Add(IOPort.PORT_D, portConfigD.Config);
+                c.Ports.Add(IOPort.PORT_D, portConfigD.PortConfig);
             }
             if (ports.HasFlag(ConfigPorts.PortE))
             {
-                c.Ports.Add(IOPort.PORT_E, portConfigE.Config);
+                c.Ports.Add(IOPort.PORT_E, portConfigE.PortConfig);
             }
             return c;
         }
@@ -106,19 +106,19 @@ namespace SPICE3Config
             // absent ports keep their current settings.
             if (ports.HasFlag(ConfigPorts.PortA) && gpioConfig.Ports.ContainsKey(IOPort.PORT_A))
             {
-                portConfigA.Config = gpioConfig.Ports[IOPort.PORT_A];
+                portConfigA.PortConfig = gpioConfig.Ports[IOPort.PORT_A];
             }
             if (ports.HasFlag(ConfigPorts.PortB) && gpioConfig.Ports.ContainsKey(IOPort.PORT_B))
             {
-                portConfigB.Config = gpioConfig.Ports[IOPort.PORT_B];
+                portConfigB.PortConfig = gpioConfig.Ports[IOPort.PORT_B];
             }
             if (ports.HasFlag(ConfigPorts.PortD) && gpioConfig.Ports.ContainsKey(IOPort.PORT_D))
             {
-                portConfigD.Config = gpioConfig.Ports[IOPort.PORT_D];
+                portConfigD.PortConfig = gpioConfig.Ports[IOPort.PORT_D];
             }
             if (ports.HasFlag(ConfigPorts.PortE) && gpioConfig.Ports.ContainsKey(IOPort.PORT_E))
             {
-                portConfigE.Config = gpioConfig.Ports[IOPort.PORT_E];
+                portConfigE.PortConfig = gpioConfig.Ports[IOPort.PORT_E];
             }
         }
 
@@ -141,7 +141,7 @@ namespace SPICE3Config
                 portAAdapter.AdapterConfig = c;
                 // Adapter config is set first, then its contained port config is handed to the
                 // port control so both views show the loaded file.
-                portConfigA.Config = portAAdapter.AdapterConfig.Config;
+                portConfigA.PortConfig = portAAdapter.AdapterConfig.Config;
             }
         }
 
@@ -156,7 +156,7 @@ namespace SPICE3Config
             if (c != null)
             {
                 portBAdapter.AdapterConfig = c;
-                portConfigB.Config = portBAdapter.AdapterConfig.Config;
+                portConfigB.PortConfig = portBAdapter.AdapterConfig.Config;
             }
         }
 
@@ -171,7 +171,7 @@ namespace SPICE3Config
             if (c != null)
             {
                 portDAdapter.AdapterConfig = c;
-                portConfigD.Config = portDAdapter.AdapterConfig.Config;
+                portConfigD.PortConfig = portDAdapter.AdapterConfig.Config;
             }
         }
 
@@ -186,7 +186,7 @@ namespace SPICE3Config
             if (c != null)
             {
                 portEAdapter.AdapterConfig = c;
-                portConfigE.Config = portEAdapter.AdapterConfig.Config;
+                portConfigE.PortConfig = portEAdapter.AdapterConfig.Config;
             }
         }
 

@@ -28,9 +28,9 @@ public enum ConfigPorts
     LaserIn = 1 << 5,
     LaserOut = 1 << 6,
     /// <summary>
-    /// Equals PortD | PortE (16 + 32 = 48), so both ports are selected together.
+    /// Equals PortD | PortE (8 + 16 = 24), so both ports are selected together.
     /// </summary>
-    PortDE = 48,
+    PortDE = PortD | PortE,
     /// <summary>
     /// Sets the seven defined port bits, 0 through 6 (2^7 - 1 = 127).
     /// </summary>

@@ -64,11 +64,11 @@ namespace SPICE3Config
 
             _LoadProcCtrlDlg.Title      = "Load Motor Config";
             _LoadProcCtrlDlg.Filter     = "SP-ICE-3 Motor Config|*.pr3|All Files|*.*";
-            _LoadProcCtrlDlg.DefaultExt = ".pc3";
+            _LoadProcCtrlDlg.DefaultExt = ".pr3";
 
             _SaveProcCtrlDlg.Title      = "Save Motor Config";
             _SaveProcCtrlDlg.Filter     = "SP-ICE-3 Motor Config|*.pr3|All Files|*.*";
-            _SaveProcCtrlDlg.DefaultExt = ".pc3";
+            _SaveProcCtrlDlg.DefaultExt = ".pr3";
 
             // Each combo box lists the Limit enum member names as strings, so its binding has to
             // convert between the name and the enum value.

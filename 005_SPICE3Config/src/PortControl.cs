@@ -72,7 +72,7 @@ namespace SPICE3Config
             Image img = new Image();
             BitmapImage bi = new BitmapImage();
             bi.BeginInit();
-            bi.UriSource = new Uri("pack://application:,,,/Resources/Refresh.png");
+            bi.UriSource = new Uri("pack://application:,,,/SPICE3Config;component/Resources/Refresh.png");
             bi.DecodePixelWidth = 16;
             bi.DecodePixelHeight = 16;
             bi.EndInit();

@@ -119,7 +119,7 @@ namespace SPICE3Config
             var img = new Image();
             var bmp = new BitmapImage();
             bmp.BeginInit();
-            bmp.UriSource = new Uri("pack://application:,,,/Resources/Refresh.png");
+            bmp.UriSource = new Uri("pack://application:,,,/SPICE3Config;component/Resources/Refresh.png");
             bmp.DecodePixelWidth = 16;
             bmp.DecodePixelHeight = 16;
             bmp.EndInit();

@@ -13,6 +13,17 @@ namespace SPICE3Config
         private Microsoft.Win32.SaveFileDialog _SavePortsConfDlg;
 
         private bool isError = false;
+
+        public Webinterface()
+        {
+            InitializeComponent();
+            webBrowser.Navigating += WebBrowser_Navigating;
+            webBrowser.DocumentCompleted += WebBrowser_DocumentCompleted;
+            webBrowser.FileDownload += Webinterface_FileDownload;
+            webBrowser.DocumentComplete += Webinterface_DocumentComplete;
+            webBrowser.NavigateError += Webinterface_NavigateError;
+        }
+
         /// <summary>
         /// True once the browser has navigated anywhere other than about:blank. Throws if Url is
         /// still null, so call it only after a first navigation.

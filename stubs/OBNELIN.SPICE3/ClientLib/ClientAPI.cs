@@ -15,6 +15,9 @@ public partial class ClientAPI
 
     public bool Connected => Card != null;
 
+    /// <summary>How long a call may wait for the card's answer (ms); the stand-in card answers at once.</summary>
+    public int Timeout { get; set; } = 5000;
+
     public void Connect(string host, int port)
     {
         var addresses = IPAddress.TryParse(host, out var ip) ? new[] { ip } : Dns.GetHostAddresses(host);

@@ -46,6 +46,12 @@ internal class StandInCard
         }
     }
 
+    public void ResetState()
+    {
+        lock (_State)
+            _State.Clear();
+    }
+
     /// <summary>What goes to or comes from the card is a copy, as it would be over the wire.</summary>
     public static T Copy<T>(T value)
     {

@@ -1,5 +1,5 @@
 // Stand-in for the maker's client library: the card's identity, versions, operating state and
-// system configuration, as the stand-in card holds them.
+// system configuration, as the stand-in card holds them; a reset to defaults drops its state.
 namespace OBNELIN.SPICE3.ClientLib;
 
 public partial class ClientAPI
@@ -25,4 +25,11 @@ public class SystemAPI
     public OperatingState GetOperatingState() => _Client.Call(card => card.OperatingState);
 
     public SystemConfig GetConfig() => _Client.GetSetting<SystemConfig>();
+
+    /// <summary>The stand-in card takes any number of connections (-1).</summary>
+    public int GetConnectionLimit() => _Client.Call(card => -1);
+    public void ResetOperatingState() => _Client.Call(card => card.OperatingState = OperatingState.Ready);
+
+    /// <summary>Every setting, stored or not, goes back to the card's default.</summary>
+    public void ResetToDefaults() => _Client.Call(card => card.ResetState());
 }
