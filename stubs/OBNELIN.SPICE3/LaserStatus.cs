@@ -10,4 +10,7 @@ public enum LaserStatus
     LASER_ARMED = 1 << 1,
     ALARM = 1 << 2,
     LASER_ON = 1 << 3,
+    NO_STATUS = 0,
+    ARMED = LASER_ARMED,
+    PILOT = PILOT_ON,
 }

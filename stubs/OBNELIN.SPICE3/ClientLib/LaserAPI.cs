@@ -39,6 +39,7 @@ public class LaserAPI
 
     public void ArmLaser(bool arm) => _Client.Call(card => card.State<LaserState>().Switch(LaserStatus.LASER_ARMED, arm));
     public void EnablePilot(bool enable) => _Client.Call(card => card.State<LaserState>().Switch(LaserStatus.PILOT_ON, enable));
+    public LaserStatus ReadLaserStatus() => _Client.Call(card => card.State<LaserState>().Status);
 }
 
 /// <summary>The laser's status bits, and the pulses it has fired.</summary>

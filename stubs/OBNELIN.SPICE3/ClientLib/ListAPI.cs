@@ -1,9 +1,11 @@
 // Stand-in for the maker's client library: command lists on the stand-in card. Execute runs a list
 // at once; its done event, or the error that stopped it, reaches this client's callbacks on a pool
-// thread, as a card's events would. Done events wait in a queue for WaitForListDone.
+// thread, as a card's events would. Done events wait in a queue for WaitForListDone. The card
+// keeps what the last list executed.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 
@@ -65,17 +67,29 @@ public class ListAPI
                 return lists.TryGetValue(listID, out var held) ? held : throw new InvalidOperationException($"No list {listID} has been set.");
         });
         var card = _Client.ConnectedCard;
+        var execution = card.State<ListExecution>();
+        var watch = Stopwatch.StartNew();
+        int executed = 0;
         Exception error = null;
+        Interlocked.Increment(ref execution.Running);
         try
         {
             foreach (var command in commands)
+            {
                 command(card);
+                executed++;
+            }
         }
         catch (Exception ex)
         {
             error = ex;
             card.OperatingState = OperatingState.Error;
         }
+        finally
+        {
+            Interlocked.Decrement(ref execution.Running);
+        }
+        execution.Last = new ListExecutionStats { ListID = listID, ExecutedCommands = executed, ExecutionTime = watch.Elapsed };
 
         ThreadPool.QueueUserWorkItem(_ =>
         {
@@ -101,4 +115,17 @@ public class ListAPI
 
     /// <summary>Lists run to their end when executed, so none is left running to abort.</summary>
     public void AbortExecution() => _Client.Call(card => { });
+
+    public bool IsExecutionInProgress() => _Client.Call(card => card.State<ListExecution>().Running > 0);
+    public ListExecutionStats GetLastExecutionStats() => _Client.Call(card => card.State<ListExecution>().Last);
+
+    /// <summary>Drops the done events no one has waited for.</summary>
+    public void ClearPendingEvents() => _Client.Call(card => { while (_DoneEvents.TryTake(out _)) { } });
+}
+
+/// <summary>How many lists run now, and what the last one did.</summary>
+internal class ListExecution
+{
+    public int Running;
+    public ListExecutionStats Last = new();
 }

@@ -1,5 +1,6 @@
 // Stand-in for the maker's client library: the four motor axes of the stand-in card. A move
-// reaches its target at once; its axis then waits in a queue for WaitForMoveDone.
+// reaches its target at once; its axis then waits in a queue for WaitForMoveDone. Their config and
+// variables are settings of the card.
 using System;
 using System.Collections.Concurrent;
 using OBNELIN.SPICE3.Utils;
@@ -63,6 +64,13 @@ public class MotorAPI
     /// <summary>Moves end at once, so none is left to stop; the stand-in's motors raise no alarm.</summary>
     public void Stop(MotorAxis axis) => _Client.Call(card => { });
     public void ClearAlarm(MotorAxis axis) => _Client.Call(card => { });
+
+    public MotorConfig GetConfig() => _Client.GetSetting<MotorConfig>();
+    public void SetConfig(MotorConfig config) => _Client.SetSetting(config);
+    public void StoreConfig() => _Client.StoreSetting<MotorConfig>();
+    public MotorVariables GetVariables() => _Client.GetSetting<MotorVariables>();
+    public void SetVariables(MotorVariables variables) => _Client.SetSetting(variables);
+    public void StoreVariables() => _Client.StoreSetting<MotorVariables>();
 }
 
 internal class MotorPositions

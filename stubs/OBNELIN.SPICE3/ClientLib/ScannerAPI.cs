@@ -28,6 +28,9 @@ public class ScannerAPI
 
     public void DisableAxes(int head, Axes axes) => _Client.Call(card => card.State<ScannerState>().DisabledAxes[head] = axes);
 
+    /// <summary>The stand-in card's heads have no bias.</summary>
+    public Point3D GetHeadBias(int head) => _Client.Call(card => new Point3D());
+
     /// <summary>The transformations are the identity (Transform3D has no terms), so each head's actual
     /// position is the nominal one. The head channels give it over half the field width; the second
     /// channel only when the format has a second head.</summary>

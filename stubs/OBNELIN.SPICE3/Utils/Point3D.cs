@@ -16,5 +16,7 @@ public struct Point3D
     public double Y { get; set; }
     public double Z { get; set; }
 
+    public static Point3D operator *(Point3D p, double factor) => new Point3D(p.X * factor, p.Y * factor, p.Z * factor);
+
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0}; {1}; {2}", X, Y, Z);
 }

@@ -14,4 +14,6 @@ public struct Point3DInt
     public int X { get; set; }
     public int Y { get; set; }
     public int Z { get; set; }
+
+    public override string ToString() => $"{X}; {Y}; {Z}";
 }

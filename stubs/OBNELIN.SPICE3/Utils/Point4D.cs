@@ -1,5 +1,7 @@
 // Stand-in for the maker's utilities: a point in three dimensions with a magnification M, or the
 // values of four motor axes.
+using System.Globalization;
+
 namespace OBNELIN.SPICE3.Utils;
 
 public struct Point4D
@@ -16,4 +18,6 @@ public struct Point4D
     public double Y { get; set; }
     public double Z { get; set; }
     public double M { get; set; }
+
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0}; {1}; {2}; {3}", X, Y, Z, M);
 }
