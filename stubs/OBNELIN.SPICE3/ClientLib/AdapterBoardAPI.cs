@@ -1,7 +1,8 @@
 // Stand-in for the maker's client library: the adapter boards on the stand-in card's ports A, B,
 // D and E. A board is there once a config has been set for its port; the boards on A and B
-// configure themselves. The card knows every board it has been given under a name made of its
-// identity, and can put a known board on another port by that name.
+// configure themselves, so they are enabled while there, the others once the user enables them.
+// The card knows every board it has been given under a name made of its identity, and can put a
+// known board on another port by that name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,9 +33,9 @@ public class AdapterBoardAPI
     public void SetConfig(IOPort port, AdapterBoardConfig config) => Call(boards => boards.Set(port, config));
     public void SetConfigByName(IOPort port, string name) => Call(boards => boards.Set(port, boards.Known[name]));
     public bool Valid(IOPort port) => Call(boards => boards.Configs.ContainsKey(port));
-    public bool Enabled(IOPort port) => Call(boards => boards.Enabled.Contains(port));
+    public bool Enabled(IOPort port) => Call(boards => boards.Enabled.Contains(port) || AdapterBoards.AutoConfigures(port) && boards.Configs.ContainsKey(port));
     public void Enable(IOPort port, bool enable) => Call(boards => enable ? boards.Enabled.Add(port) : boards.Enabled.Remove(port));
-    public bool SupportsAutoConfiguration(IOPort port) => Call(_ => port is IOPort.AdapterA or IOPort.AdapterB);
+    public bool SupportsAutoConfiguration(IOPort port) => Call(_ => AdapterBoards.AutoConfigures(port));
     public List<string> GetAvailableAdapterBoardNames(IOPort port) => Call(boards => boards.Known.Keys.ToList());
 
     /// <summary>"Unknown" while the port has no board.</summary>
@@ -52,6 +53,8 @@ internal class AdapterBoards
     public readonly Dictionary<IOPort, AdapterBoardConfig> Configs = new();
     public readonly HashSet<IOPort> Enabled = new();
     public readonly Dictionary<string, AdapterBoardConfig> Known = new();
+
+    public static bool AutoConfigures(IOPort port) => port is IOPort.AdapterA or IOPort.AdapterB;
 
     public static string Name(AdapterBoardConfig config) => $"0x{config.VendorID:X4}/0x{config.CardID:X4} v{config.BoardVersion}";
 
