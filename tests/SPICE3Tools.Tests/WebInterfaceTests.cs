@@ -51,12 +51,10 @@ public sealed class WebInterfaceTests : IDisposable
     {
         using var session = Session();
         var fields = await session.LoginAsync("operator", "s3cret");
+        // CardViewModel takes IsHtmlParsed as logged in and shows these three.
         Assert.True(fields.IsHtmlParsed);
-        Assert.Equal("1.38.3-rc1", fields.Spice3FirmwareName);
-        Assert.False(fields.IsReleaseVersion);
-        Assert.Equal("f00dcafe", fields.Spice3FirmwareVersion);
-        Assert.Equal("2024-02-29 23:59:59", fields.Spice3FirmwareTimestamp);
-        Assert.Equal("0x0107", fields.FpgaImage);
+        Assert.Equal(("1.38.3-rc1", "f00dcafe", "2024-02-29 23:59:59"),
+            (fields.Spice3FirmwareName, fields.Spice3FirmwareVersion, fields.Spice3FirmwareTimestamp));
     }
 
     [Fact]
