@@ -113,8 +113,9 @@ public class ListAPI
         listID = _DoneEvents.TryTake(out var id, timeout ?? Timeout.Infinite) ? id : null;
     }
 
-    /// <summary>Lists run to their end when executed, so none is left running to abort.</summary>
-    public void AbortExecution() => _Client.Call(card => { });
+    /// <summary>Lists run to their end when executed, so none is left running to abort; the laser
+    /// output a list switched on ends.</summary>
+    public void AbortExecution() => _Client.Call(card => card.State<LaserState>().Switch(LaserStatus.LASER_ON, false));
 
     public bool IsExecutionInProgress() => _Client.Call(card => card.State<ListExecution>().Running > 0);
     public ListExecutionStats GetLastExecutionStats() => _Client.Call(card => card.State<ListExecution>().Last);
