@@ -65,31 +65,34 @@ public sealed class WebInterfaceTests : IDisposable
         Assert.False(session.Fields.IsHtmlParsed);
     }
 
-    async Task<UpdateStatus> Upload(WebSession session)
+    static HtmlUploadFile OpenFirmware()
     {
-        Assert.NotNull(await session.LoginAsync("operator", "s3cret"));
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
         var path = Path.Combine(folder.FullName, "update-spice3-1.38.3.tar.bz2");
         File.WriteAllBytes(path, new byte[] { 0x42, 0x5a, 0x68, 0x39 });
         Assert.True(HtmlUploadFile.TryOpenFile(path, out var firmware));
         folder.Delete(true);
-        using (firmware)
-        {
-            var upload = session.FirmwareUpdateProgress.UploadFirmwareAsync(firmware);
-            Assert.Same(upload, await Task.WhenAny(upload, Task.Delay(TimeSpan.FromSeconds(30))));
-            return await upload;
-        }
+        return firmware;
+    }
+
+    async Task<UpdateStatus> Upload(WebSession session, HtmlUploadFile firmware)
+    {
+        Assert.NotNull(await session.LoginAsync("operator", "s3cret"));
+        var upload = session.FirmwareUpdateProgress.UploadFirmwareAsync(firmware);
+        Assert.Same(upload, await Task.WhenAny(upload, Task.Delay(TimeSpan.FromSeconds(30))));
+        return await upload;
     }
 
     [Fact]
     public async Task AnUploadedFirmwareIsFollowedByThePollUntilDone()
     {
         using var session = Session();
+        using var firmware = OpenFirmware();
         var progress = session.FirmwareUpdateProgress;
         var values = new ConcurrentQueue<double?>();
         progress.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(progress.Value)) values.Enqueue(progress.Value); };
 
-        Assert.Contains(await Upload(session), new[] { UpdateStatus.Updating, UpdateStatus.Finishing });
+        Assert.Contains(await Upload(session, firmware), new[] { UpdateStatus.Updating, UpdateStatus.Finishing });
         await Until(() => progress.Status.Current == UpdateStatus.Idle && progress.Value == null);
         Assert.Contains(50, values);
     }
@@ -99,8 +102,22 @@ public sealed class WebInterfaceTests : IDisposable
     {
         Card.FailUpdate = true;
         using var session = Session();
-        Assert.Contains(await Upload(session), new[] { UpdateStatus.Updating, UpdateStatus.Finishing });
+        using var firmware = OpenFirmware();
+        Assert.Contains(await Upload(session, firmware), new[] { UpdateStatus.Updating, UpdateStatus.Finishing });
         await Until(() => session.FirmwareUpdateProgress.IsLastUpdateFailed);
         Assert.Equal("Last update failed", session.FirmwareUpdateProgress.Message);
+    }
+
+    [Fact]
+    public async Task OneOpenedFirmwareUploadsOnceForEachCardOfABatch()
+    {
+        using var firmware = OpenFirmware();
+        for (int card = 0; card < 2; card++)
+        {
+            // The card reads 100 until a post lands, so only the post moves the upload on.
+            using var session = Session();
+            Assert.Contains(await Upload(session, firmware), new[] { UpdateStatus.Updating, UpdateStatus.Finishing });
+            await Until(() => session.FirmwareUpdateProgress.Status.Current == UpdateStatus.Idle);
+        }
     }
 }

@@ -14,11 +14,12 @@ namespace FirmwareBatchUpdater.Lib
         public string FileName { get; }
         public MediaTypeHeaderValue MimeType { get; }
 
+        private byte[] Bytes;
         private ByteArrayContent _HtmlBytes;
         public ByteArrayContent HtmlBytes => IsDisposed ? null : _HtmlBytes;
 
         /// <summary>
-        /// Every post is queued so disposal can wait for them before the shared content is
+        /// Every post is queued so disposal can wait for them before the file's bytes are
         /// released.
         /// </summary>
         private readonly ConcurrentQueue<Task> Uploads = new ConcurrentQueue<Task>();
@@ -26,8 +27,8 @@ namespace FirmwareBatchUpdater.Lib
             Path = path;
             FileName = System.IO.Path.GetFileName(path);
             MimeType = MediaTypeHeaderValue.Parse(MimeMapping.GetMimeMapping(FileName));
-            var htmlBytes = System.IO.File.ReadAllBytes(path);
-            _HtmlBytes = new ByteArrayContent(htmlBytes);
+            Bytes = System.IO.File.ReadAllBytes(path);
+            _HtmlBytes = new ByteArrayContent(Bytes);
             _HtmlBytes.Headers.ContentType = MimeType;
         }
 
@@ -52,8 +53,9 @@ namespace FirmwareBatchUpdater.Lib
         }
 
         private async Task<HttpResponseMessage> InternalPostAsync (HttpClient client, string url, string name, CancellationToken cancellationToken) {
+            // Each post wraps the bytes in content of its own, as disposing the form disposes it.
             using ( var content = new MultipartFormDataContent {
-                { HtmlBytes, name, FileName },
+                { new ByteArrayContent(Bytes) { Headers = { ContentType = MimeType } }, name, FileName },
             }) {
                 // Drops the filename* parameter from the form part, leaving only the plain
                 // filename.
@@ -71,7 +73,7 @@ namespace FirmwareBatchUpdater.Lib
             if ( 0 == Interlocked.Exchange(ref _IsDisposed, -1) ) {
                 if ( disposing ) {
                     // Pending uploads are awaited first and their failures ignored, since they
-                    // still read the byte content.
+                    // still read the bytes.
                     while ( Uploads.TryDequeue(out var result) ) {
                         try {
                             await result.ConfigureAwait(false);
@@ -81,6 +83,7 @@ namespace FirmwareBatchUpdater.Lib
 
                     _HtmlBytes?.Dispose();
                     _HtmlBytes = null;
+                    Bytes = null;
 
                     System.GC.Collect();
                 }

@@ -323,6 +323,10 @@ namespace FirmwareBatchUpdater.ViewModels
 
         async Task DiscoverAsync()
         {
+            // Never goes on inside Main's static constructor, which starts it, so new cards find
+            // Main.ViewModel set.
+            await Task.Yield();
+
             if (!IsDiscoverValid(out var byPing, out int from, out int to))
             {
                 DiscoverCommand.IsEnabled = false;
