@@ -14,9 +14,9 @@ namespace SPICE3PowerCalibrator
 
         private void App_Startup(object sender, StartupEventArgs e)
         {
-            // Any first argument that is not an existing file or folder goes to the command-line
-            // parser, so a mistyped path ends up there as an option error.
-            if (e.Args.Length == 0 || (!File.Exists(e.Args[0]) && !System.IO.Directory.Exists(e.Args[0])))
+            // No argument opens the window. Any first argument that is not an existing file or folder
+            // goes to the command-line parser, so a mistyped path ends up there as an option error.
+            if (e.Args.Length > 0 && !File.Exists(e.Args[0]) && !System.IO.Directory.Exists(e.Args[0]))
             {
                 // -1 attaches to the parent process's console so that Console output from the CLI
                 // reaches the calling shell.

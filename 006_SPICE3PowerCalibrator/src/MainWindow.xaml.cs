@@ -192,6 +192,7 @@ namespace SPICE3PowerCalibrator
             if (MessageBox.Show("Reset all data.\nContinue?", "WARNING", MessageBoxButton.OKCancel) == MessageBoxResult.Cancel) return;
 
             _powerCalibrator.ResetData();
+            FileName = null;
             UpdateGrid();
         }
 
@@ -217,6 +218,7 @@ namespace SPICE3PowerCalibrator
         {
             FileName = fileName;
             _powerCalibrator.OpenFile(fileName);
+            IsDirty = false;
             NotifyPropertyChanged(nameof(NominalPower));
             NotifyPropertyChanged(nameof(SizeInput));
             NotifyPropertyChanged(nameof(PowerScaleMin));

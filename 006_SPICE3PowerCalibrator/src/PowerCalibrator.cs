@@ -100,7 +100,7 @@ namespace SPICE3PowerCalibrator
                         // Once both lists are read the loop stops and the stored table is not
                         // read. The curve is recomputed from the measurements.
                         if (measurementPoints.Count > 0 && realMeasure.Count > 0) break;
-                        if (line[0] == '#') continue;
+                        if (line.Length == 0 || line[0] == '#') continue;
                         // Keys are matched as case-insensitive substrings anywhere in the line.
                         if (line.ToLower().Contains("laserpower"))
                         {
