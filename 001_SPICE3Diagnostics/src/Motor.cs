@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -265,11 +266,11 @@ namespace SPICE3Diagnostics
       this.Client.Motor.MoveRel(MotorAxis.Axis_2, AxisR2);
     }
 
-    private void btnSetR3_Click(object sender, RoutedEventArgs e)
+    private async void btnSetR3_Click(object sender, RoutedEventArgs e)
     {
       this.Client.Motor.MoveRel(MotorAxis.Axis_3, AxisR3);
       MotorAxis? red = null;
-      _Client.Motor.WaitForMoveDone(out red, 30000);
+      await Task.Run(() => _Client.Motor.WaitForMoveDone(out red, 30000));
     }
 
     private void btnSetR_Click(object sender, RoutedEventArgs e)
