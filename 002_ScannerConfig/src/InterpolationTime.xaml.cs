@@ -43,6 +43,8 @@ namespace ScannerConfig
 
         ClientAPI _client;
         Config _config = new Config();
+        // Reads started together (connect sets Client, then refreshes) run one after the other.
+        readonly object _reading = new object();
 
         public InterpolationTime()
         {
@@ -56,7 +58,7 @@ namespace ScannerConfig
             {
                 // On a failed read the binding is left unchanged, so the view keeps its previous
                 // values.
-                if (await Task.Run(() => { return getValues(); }) == false)
+                if (await Task.Run(() => { lock (_reading) return getValues(); }) == false)
                     return;
             }
             else

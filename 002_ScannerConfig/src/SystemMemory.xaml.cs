@@ -33,6 +33,8 @@ namespace ScannerConfig
         }
 
         Config _config = new Config();
+        // Counts the listings started; only the newest one is shown.
+        int _reads;
 
         public SystemMemory()
         {
@@ -116,8 +118,9 @@ namespace ScannerConfig
 
                 // Reads run on a pool thread so the UI stays responsive, and everything there that
                 // touches controls goes through Dispatcher.Invoke.
+                var read = ++_reads;
                 var memValue = await Task.Run(() => getValues(scanCom, scs));
-                Dispatcher.Invoke(() => tSysMem.Text = memValue);
+                if (read == _reads) Dispatcher.Invoke(() => tSysMem.Text = memValue);
             }
             else
             {
