@@ -453,11 +453,18 @@ namespace FirmwareBatchUpdater.ViewModels
 
                 Message = "Uploading firmware. Do NOT close the updater app!";
                 // All uploads run in parallel and are not awaited; the command returns once they
-                // start, and the final message is set when every upload task completes, whatever
-                // its outcome.
-                Task.WhenAll(cards.Select(c => c.WebSession.FirmwareUpdateProgress.UploadFirmwareAsync(file)))
+                // start, and the final message is set when every upload task completes: it names
+                // the cards whose upload threw or did not end with the card updating.
+                var uploads = cards.Select(c => c.WebSession.FirmwareUpdateProgress.UploadFirmwareAsync(file)).ToArray();
+                Task.WhenAll(uploads)
                     .ContinueWith(t => {
-                            Message = $"Finished uploading \"{file.FileName}\" to {string.Join(", ", cards.Select(c => c.Serial))}. Update started on the card(s).";
+                            var failed = cards.Where((c, i) => uploads[i].Status != TaskStatus.RanToCompletion
+                                || (uploads[i].Result != FirmwareUpdateProgress.UpdateStatus.Updating
+                                    && uploads[i].Result != FirmwareUpdateProgress.UpdateStatus.Finishing)).ToArray();
+                            if (failed.Length == 0)
+                                Message = $"Finished uploading \"{file.FileName}\" to {string.Join(", ", cards.Select(c => c.Serial))}. Update started on the card(s).";
+                            else
+                                Message = $"Failed to upload \"{file.FileName}\" to {string.Join(", ", failed.Select(c => c.Serial))}.";
                     }
                 );
             }).ConfigureAwait(false);
