@@ -89,9 +89,9 @@ namespace FirmwareBatchUpdater.ViewModels
           CanUpdateChanged();
 
           // Reads the current firmware again to build the tooltip, which lists only the
-          // incompatibility reasons that have entries.
+          // incompatibility reasons that have entries; a card with no serial yet has none.
           var firmwareVersion = Main.ViewModel.FirmwareVersion;
-          var incompatibleWith = firmwareVersion?.IncompatibleWith(new[] { Serial });
+          var incompatibleWith = Serial == null ? null : firmwareVersion?.IncompatibleWith(new[] { Serial });
 
           if (incompatibleWith != null && incompatibleWith.Any())
           {
