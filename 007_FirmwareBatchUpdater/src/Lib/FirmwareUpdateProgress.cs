@@ -72,6 +72,8 @@ namespace FirmwareBatchUpdater.Lib
             _EstimatedTotalDuration = TimeSpan.FromMinutes(30);
             _Granularity = .5;
 
+            // Disposed last, which ends any wait on it.
+            Disposables.Push(Status);
             Disposables.Push(Status.Subscribe(status => {
                 Message = status.GetDescription() ?? status.ToString();
                 IsUpdating = status == UpdateStatus.Uploading || status == UpdateStatus.Updating || status == UpdateStatus.Finishing;
@@ -166,8 +168,8 @@ namespace FirmwareBatchUpdater.Lib
                             await Status;
                         }
                     } finally {
-                        // Reaching here still Uploading, e.g. on disposal, marks the attempt
-                        // failed.
+                        // Reaching here still Uploading marks the attempt failed; on disposal
+                        // the disposed Status keeps Uploading, still not an update started.
                         cts.Cancel();
                         if ( Status.Current == UpdateStatus.Uploading ) {
                             Status.TrySet(UpdateStatus.LastUpdateFailed);
