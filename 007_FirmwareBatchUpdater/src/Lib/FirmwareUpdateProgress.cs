@@ -130,7 +130,7 @@ namespace FirmwareBatchUpdater.Lib
                 if ( percent.HasValue && percent != ReceivedPercent && percent != 5 ) {
                     Value = percent;
                 } else {
-                    AdvanceEstimatedValue();
+                    AdvanceEstimatedValue(ref status);
                 }
             }
             ReceivedPercent = percent;
@@ -141,7 +141,7 @@ namespace FirmwareBatchUpdater.Lib
         /// <summary>
         /// Past 100 % the run is considered done, and the progress and file name are cleared.
         /// </summary>
-        private void AdvanceEstimatedValue () {
+        private void AdvanceEstimatedValue (ref UpdateStatus status) {
             var value = Value;
             if ( value >= 1 && value < 100 ) {
                 Value = value + Granularity;
@@ -150,7 +150,7 @@ namespace FirmwareBatchUpdater.Lib
             if ( value >= 100 ) {
                 Value = null;
                 FirmwareFileName = null;
-                Status.TrySet(UpdateStatus.Idle);
+                status = UpdateStatus.Idle;
             }
         }
 
