@@ -17,14 +17,14 @@ namespace FirmwareBatchUpdater.Lib
         public static bool TryParse (string serialText, out Spice3Serial serial) {
             var match = rgxSerial.Match(serialText);
 
-            if ( !match.Success ) {
+            if ( !match.Success || !int.TryParse(match.Groups[2].Value, out var number) ) {
                 serial = null;
                 return false;
             }
 
             serial = new Spice3Serial() {
                 Text = serialText,
-                Number = int.Parse(match.Groups[2].Value),
+                Number = number,
             };
 
             // Cards from this serial number on need the firmware feature of the same name.
