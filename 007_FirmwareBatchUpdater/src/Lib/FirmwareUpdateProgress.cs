@@ -72,6 +72,8 @@ namespace FirmwareBatchUpdater.Lib
             _EstimatedTotalDuration = TimeSpan.FromMinutes(30);
             _Granularity = .5;
 
+            // Disposed last, which ends any wait on it.
+            Disposables.Push(Status);
             Disposables.Push(Status.Subscribe(status => {
                 Message = status.GetDescription() ?? status.ToString();
                 IsUpdating = status == UpdateStatus.Uploading || status == UpdateStatus.Updating || status == UpdateStatus.Finishing;
@@ -128,7 +130,7 @@ namespace FirmwareBatchUpdater.Lib
                 if ( percent.HasValue && percent != ReceivedPercent && percent != 5 ) {
                     Value = percent;
                 } else {
-                    AdvanceEstimatedValue();
+                    AdvanceEstimatedValue(ref status);
                 }
             }
             ReceivedPercent = percent;
@@ -139,7 +141,7 @@ namespace FirmwareBatchUpdater.Lib
         /// <summary>
         /// Past 100 % the run is considered done, and the progress and file name are cleared.
         /// </summary>
-        private void AdvanceEstimatedValue () {
+        private void AdvanceEstimatedValue (ref UpdateStatus status) {
             var value = Value;
             if ( value >= 1 && value < 100 ) {
                 Value = value + Granularity;
@@ -148,7 +150,7 @@ namespace FirmwareBatchUpdater.Lib
             if ( value >= 100 ) {
                 Value = null;
                 FirmwareFileName = null;
-                Status.TrySet(UpdateStatus.Idle);
+                status = UpdateStatus.Idle;
             }
         }
 
@@ -166,8 +168,8 @@ namespace FirmwareBatchUpdater.Lib
                             await Status;
                         }
                     } finally {
-                        // Reaching here still Uploading, e.g. on disposal, marks the attempt
-                        // failed.
+                        // Reaching here still Uploading marks the attempt failed; on disposal
+                        // the disposed Status keeps Uploading, still not an update started.
                         cts.Cancel();
                         if ( Status.Current == UpdateStatus.Uploading ) {
                             Status.TrySet(UpdateStatus.LastUpdateFailed);
