@@ -313,9 +313,10 @@ namespace SPICE3Config
 			AdapterBoardConfig cfg = Load((IOPort)this.cmbAdapterPort.SelectedValue);
 			if (cfg != null)
 			{
-				// The port panel is pointed at the loaded config's own Config, not at the entry
-				// selected in the port combo.
+				// The port combo is rebuilt from the loaded config's ports and lands on its own
+				// port, so the port panel shows the loaded config's own Config.
 				this.adapterSettingsControl.AdapterConfig = cfg;
+				RefreshConfigPortCombo(cfg.Port);
 				this.portConfigControl.PortConfig = this.adapterSettingsControl.AdapterConfig.Config;
 			}
 		}
