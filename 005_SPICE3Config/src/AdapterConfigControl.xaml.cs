@@ -368,11 +368,9 @@ namespace SPICE3Config
             }
             catch (Exception)
             {
-                // On bad text the field is reset to 0 and shown as 0x00000000, then the exception
-                // is rethrown to the caller.
+                // On bad text the field is reset to 0 and shown as 0x00000000.
                 _AdapterConfig.CardID = 0;
                 tb.Text = String.Format("0x{0:X8}", _AdapterConfig.CardID);
-                throw;
             }
         }
 
@@ -388,7 +386,6 @@ namespace SPICE3Config
             {
                 _AdapterConfig.VendorID = 0;
                 tb.Text = String.Format("0x{0:X8}", _AdapterConfig.VendorID);
-                throw;
             }
         }
 
@@ -404,7 +401,6 @@ namespace SPICE3Config
             {
                 _AdapterConfig.BoardVersion = 0;
                 tb.Text = String.Format("0x{0:X8}", _AdapterConfig.BoardVersion);
-                throw;
             }
         }
 
@@ -420,7 +416,6 @@ namespace SPICE3Config
             {
                 _AdapterConfig.FpgaVersion = 0;
                 tb.Text = String.Format("0x{0:X8}", _AdapterConfig.FpgaVersion);
-                throw;
             }
         }
 
