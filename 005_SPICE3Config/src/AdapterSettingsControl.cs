@@ -305,7 +305,8 @@ namespace SPICE3Config
                 // Matching the grid background makes a read-only box look like a plain label.
                 tb.Background = grid.Background;
             }
-            tb.IsKeyboardFocusedChanged += handler;
+            if (value.HasValue)
+                tb.IsKeyboardFocusedChanged += handler;
             Grid.SetRow(tb, row);
             Grid.SetColumn(tb, column);
             grid.Children.Add(tb);
@@ -343,13 +344,18 @@ namespace SPICE3Config
         /// <summary>
         /// A "0x" or "0X" prefix means hex, and anything else is read as decimal. The box is then
         /// rewritten in hex with at least four digits, so "10" becomes "0x000A" and "0x1f" becomes
-        /// "0x001F". Empty or non-numeric text, or a value over uint.MaxValue, makes Convert throw
-        /// FormatException or OverflowException.
+        /// "0x001F". Empty or non-numeric text, or a value over uint.MaxValue, is reset to 0 and
+        /// shown as "0x0000".
         /// </summary>
         uint ParseDecOrHex(TextBox textBox) {
             string sval = textBox.Text.Trim();
-            uint value = sval.StartsWith("0x", true, CultureInfo.InvariantCulture) ?
-                Convert.ToUInt32(sval.Substring(2), 16) : Convert.ToUInt32(sval);
+            uint value = 0;
+            try {
+                value = sval.StartsWith("0x", true, CultureInfo.InvariantCulture) ?
+                    Convert.ToUInt32(sval.Substring(2), 16) : Convert.ToUInt32(sval);
+            }
+            catch (Exception) {
+            }
             textBox.Text = String.Format("0x{0:X04}", value);
             return value;
         }
