@@ -447,7 +447,10 @@ namespace SPICE3Config
 
         private void btnGetBias_Click(object sender, RoutedEventArgs e)
         {
-            setBias();
+            if (Client != null && Client.Connected)
+            {
+                setBias();
+            }
         }
 
         private BiasDiagnostics readBias()
