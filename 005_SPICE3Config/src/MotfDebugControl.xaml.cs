@@ -111,13 +111,13 @@ namespace SPICE3Config
 
         private void btnGetEncoderPosition_Click(object sender, RoutedEventArgs e)
         {
-            int moduleID = getModuleID(EncoderType);
+            int moduleID = ModuleID;
             txtEncoderPosition.Text = _Client.Motf.QuadratureDecoder.ReadEncoderPosition(moduleID).ToString();
         }
 
         private void btnResetEncoderPosition_Click(object sender, RoutedEventArgs e)
         {
-            int moduleID = getModuleID(EncoderType);
+            int moduleID = ModuleID;
             // The reset is followed by a read-back, so the box shows what the card reports rather
             // than an assumed zero.
             _Client.Motf.QuadratureDecoder.ResetEncoderPosition(moduleID);
