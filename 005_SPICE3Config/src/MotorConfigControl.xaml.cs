@@ -139,6 +139,9 @@ namespace SPICE3Config
             }
         void usrRefresh_Clicked(object sender, EventArgs e)
             {
+            if(_Client == null || !_Client.Connected)
+                return;
+
             Config                      = Client.Motor.GetConfig();
             }
         private void btnUploadToCard_Click(object sender, RoutedEventArgs e)

@@ -140,6 +140,9 @@ namespace SPICE3Config
             }
         void usrRefresh_Clicked(object sender, EventArgs e)
             {
+            if(_Client == null || !_Client.Connected)
+                return;
+
             Variables                       = Client.Motor.GetVariables();
             }
         private void btnUploadToCard_Click(object sender, RoutedEventArgs e)
