@@ -140,7 +140,7 @@ namespace SPICE3Config
                 Grid.SetRow(newLabel, rowOffset);
                 grid.Children.Add(newLabel);
                 _OutputHexControls.Add(newLabel);
-                col += 4;
+                col += colSpan;
                 colSpan = 4;
             }
             // Labels were added left to right, which is most significant first. Reversing makes
@@ -205,7 +205,7 @@ namespace SPICE3Config
                 Grid.SetRow(newLabel, rowOffset);
                 grid.Children.Add(newLabel);
                 _InputHexControls.Add(newLabel);
-                col += 4;
+                col += colSpan;
                 colSpan = 4;
             }
             _InputHexControls.Reverse();
