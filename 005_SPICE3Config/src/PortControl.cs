@@ -94,7 +94,7 @@ namespace SPICE3Config
             CheckBox chkAutoRefresh = new CheckBox()
             {
                 Content = "Auto-refresh",
-                IsChecked = false,
+                IsChecked = _AutoRefreshTimer.IsEnabled,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 VerticalContentAlignment = System.Windows.VerticalAlignment.Center
             };
@@ -470,7 +470,7 @@ namespace SPICE3Config
         public void Refresh()
         {
             // Rebuilding queries the card again for the pin count, the directions and the values,
-            // and the auto-refresh checkbox is recreated unchecked.
+            // and the auto-refresh checkbox is recreated showing whether the timer runs.
             buildUI();
         }
     }

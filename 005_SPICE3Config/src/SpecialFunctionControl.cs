@@ -142,7 +142,7 @@ namespace SPICE3Config
             var chkAutoRead = new CheckBox
             {
                 Content = "Auto-refresh",
-                IsChecked = false,
+                IsChecked = _ReadPortTimer.IsEnabled,
                 VerticalAlignment = VerticalAlignment.Center,
                 VerticalContentAlignment = VerticalAlignment.Center,
             };
