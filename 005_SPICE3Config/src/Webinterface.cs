@@ -101,9 +101,9 @@ namespace SPICE3Config
 
         private void WebBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
-            // After a failed load, keep the spinner up and retry on a background thread after one
-            // second. The flag is cleared before retrying, so a retry that fails again sets it
-            // anew through NavigateError.
+            // After a failed load, keep the spinner up and wait one second on a background thread,
+            // then retry on the UI thread, which owns the browser. The flag is cleared before
+            // retrying, so a retry that fails again sets it anew through NavigateError.
             if (this.isError)
             {
                 Loading();
@@ -114,7 +114,7 @@ namespace SPICE3Config
                     {
                         System.Threading.Thread.Sleep(1000);
                         this.isError = false;
-                        this.Refresh();
+                        this.Dispatcher.Invoke(() => this.Refresh());
                     }
 
                 }).Start();
