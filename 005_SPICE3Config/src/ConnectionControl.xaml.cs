@@ -297,7 +297,7 @@ public partial class ConnectionControl : UserControl
         // The jump list holds only the latest card and takes its IP as the start argument.
         var t = new JumpTask()
         {
-            ApplicationPath = Assembly.GetEntryAssembly()!.CodeBase,
+            ApplicationPath = Assembly.GetEntryAssembly()!.Location,
             Arguments = cardinfo.IP.ToString(),
             Title = cardinfo.SerialNumber,
             CustomCategory = "Recent Card"
