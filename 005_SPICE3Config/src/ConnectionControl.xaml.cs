@@ -196,7 +196,7 @@ public partial class ConnectionControl : UserControl
                 e.Result = ex;
             }
             // Invoke is synchronous, so the worker thread waits here until the UI pass has
-            // finished; an exception rethrown in the UI pass comes back through this call.
+            // finished.
             cmbCards.Dispatcher.Invoke(new DoWorkEventHandler(discover_DoWork), new object[] { sender, e });
             return;
         }
@@ -210,13 +210,15 @@ public partial class ConnectionControl : UserControl
         // completes, and discover begins it again on the next run.
         _Storyboard.Freeze();
         
-        // A discovery failure is rethrown on the UI thread after the buttons are re-enabled and
-        // the combo box is cleared, so the control stays usable even though the exception escapes.
+        // A discovery failure is shown on the UI thread after the buttons are re-enabled and
+        // the combo box is cleared, so the control stays usable; the worker has no completion
+        // handler that would report an exception thrown here.
         Exception? ex1 = e.Result as Exception;
         if(ex1 is not null)
         {
             cmbCards.ItemsSource = null;
-            throw ex1;
+            MessageBox.Show(ex1.ToString(), "ERROR");
+            return;
         }
 
         // Results are sorted with non-link-local addresses first (false sorts before true), then
