@@ -163,9 +163,9 @@ namespace SPICE3Config
         case Mode.Load:
           {
             Title = "Load Configuration Set";
-            // Upload to card is only offered when loading; UploadToCard must be set before the
-            // dialog is shown, since the box is filled here in the constructor.
-            chkUploadToCard.IsChecked = UploadToCard;
+            // Upload to card is only offered when loading; the box is filled when the dialog
+            // loads, so UploadToCard set after the constructor and before showing still counts.
+            Loaded += (s, e) => chkUploadToCard.IsChecked = UploadToCard;
             chkUploadToCard.Visibility = Visibility.Visible;
             break;
           }
@@ -298,8 +298,8 @@ namespace SPICE3Config
 
     private void chkUploadToCard_Click(object sender, RoutedEventArgs e)
     {
-      // The Click handler only fires on user clicks, so the checked state set in the constructor
-      // does not raise it.
+      // The Click handler only fires on user clicks, so the checked state set on load does not
+      // raise it.
       UploadToCard = chkUploadToCard.IsChecked.Value;
     }
 
