@@ -7,9 +7,9 @@ namespace SPICE3Config
   public class StringEvent : EventArgs
   {
     /// <summary>
-    /// Name has no access modifier, so it is private and only this class can read it.
+    /// The name passed to the constructor, for handlers to read.
     /// </summary>
-    string Name { get; set; }
+    public string Name { get; set; }
 
     public StringEvent(string name)
     {
