@@ -135,15 +135,15 @@ namespace SPICE3Config
         }
 
         private void MainEncoderConfig_ModuleChanged(object sender, GenericEventArgs<int> e)
-        { MainEncoderDebug.ModuleID = e.Data; }
+        { MainEncoderDebug.ModuleID = e.Data; MainEncoderDebug.RefreshUI(); }
 
         private void CompensationModuleConfig_ModuleChanged(object sender, GenericEventArgs<int> e)
-        { CompensationEncoderDebug.ModuleID = e.Data; }
+        { CompensationEncoderDebug.ModuleID = e.Data; CompensationEncoderDebug.RefreshUI(); }
 
         private void MainEncoderConfig_SourceChanged(object sender, GenericEventArgs<MotfSourceType> e)
-        { MainEncoderDebug.SourceType = e.Data; }
+        { MainEncoderDebug.SourceType = e.Data; MainEncoderDebug.RefreshUI(); }
 
         private void CompensationModuleConfig_SourceChanged(object sender, GenericEventArgs<MotfSourceType> e)
-        { CompensationEncoderDebug.SourceType = e.Data; }
+        { CompensationEncoderDebug.SourceType = e.Data; CompensationEncoderDebug.RefreshUI(); }
     }
 }

@@ -89,9 +89,8 @@ namespace SPICE3Config
             // fields are filled in.
             this.DataContext = null;
 
-            // getSource is only called after the client checks have passed, because it queries the
-            // card through Client.
-            if ( _Client == null || !_Client.Connected || getSource(EncoderType) == MotfSourceType.Engine)
+            // The panel follows the SourceType and ModuleID selected in the config editor.
+            if ( _Client == null || !_Client.Connected || SourceType == MotfSourceType.Engine)
             {
                 txtEncoderPosition.Clear();
                 this.IsEnabled = false;
@@ -99,7 +98,7 @@ namespace SPICE3Config
             }
             else
             {
-                int moduleID = getModuleID(EncoderType);
+                int moduleID = ModuleID;
                 // Reading the position requires a connected client; the click handlers below
                 // assume the same, since the control is disabled otherwise.
                 txtEncoderPosition.Text = _Client.Motf.QuadratureDecoder.ReadEncoderPosition(moduleID).ToString();
