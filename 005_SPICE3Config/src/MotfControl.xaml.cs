@@ -99,9 +99,9 @@ namespace SPICE3Config
 
         private void refreshUI()
         {
-            // Only null is checked here, so the upload button stays enabled for a client that
-            // exists but is disconnected; UploadToCard checks both.
-            bool connected = _Client != null;
+            // The upload button is enabled only for a connected client, the same check as in
+            // UploadToCard.
+            bool connected = _Client != null && _Client.Connected;
             btnUploadToCard.IsEnabled = connected;
             MainEncoderDebug.RefreshUI();
             CompensationEncoderDebug.RefreshUI();
