@@ -99,9 +99,9 @@ namespace SPICE3Config
 
         private void refreshUI()
         {
-            // Only null is checked here, so the upload button stays enabled for a client that
-            // exists but is disconnected; UploadToCard checks both.
-            bool connected = _Client != null;
+            // The upload button is enabled only for a connected client, the same check as in
+            // UploadToCard.
+            bool connected = _Client != null && _Client.Connected;
             btnUploadToCard.IsEnabled = connected;
             MainEncoderDebug.RefreshUI();
             CompensationEncoderDebug.RefreshUI();
@@ -135,15 +135,15 @@ namespace SPICE3Config
         }
 
         private void MainEncoderConfig_ModuleChanged(object sender, GenericEventArgs<int> e)
-        { MainEncoderDebug.ModuleID = e.Data; }
+        { MainEncoderDebug.ModuleID = e.Data; MainEncoderDebug.RefreshUI(); }
 
         private void CompensationModuleConfig_ModuleChanged(object sender, GenericEventArgs<int> e)
-        { CompensationEncoderDebug.ModuleID = e.Data; }
+        { CompensationEncoderDebug.ModuleID = e.Data; CompensationEncoderDebug.RefreshUI(); }
 
         private void MainEncoderConfig_SourceChanged(object sender, GenericEventArgs<MotfSourceType> e)
-        { MainEncoderDebug.SourceType = e.Data; }
+        { MainEncoderDebug.SourceType = e.Data; MainEncoderDebug.RefreshUI(); }
 
         private void CompensationModuleConfig_SourceChanged(object sender, GenericEventArgs<MotfSourceType> e)
-        { CompensationEncoderDebug.SourceType = e.Data; }
+        { CompensationEncoderDebug.SourceType = e.Data; CompensationEncoderDebug.RefreshUI(); }
     }
 }

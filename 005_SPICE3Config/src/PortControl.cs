@@ -94,7 +94,7 @@ namespace SPICE3Config
             CheckBox chkAutoRefresh = new CheckBox()
             {
                 Content = "Auto-refresh",
-                IsChecked = false,
+                IsChecked = _AutoRefreshTimer.IsEnabled,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 VerticalContentAlignment = System.Windows.VerticalAlignment.Center
             };
@@ -140,7 +140,7 @@ namespace SPICE3Config
                 Grid.SetRow(newLabel, rowOffset);
                 grid.Children.Add(newLabel);
                 _OutputHexControls.Add(newLabel);
-                col += 4;
+                col += colSpan;
                 colSpan = 4;
             }
             // Labels were added left to right, which is most significant first. Reversing makes
@@ -205,7 +205,7 @@ namespace SPICE3Config
                 Grid.SetRow(newLabel, rowOffset);
                 grid.Children.Add(newLabel);
                 _InputHexControls.Add(newLabel);
-                col += 4;
+                col += colSpan;
                 colSpan = 4;
             }
             _InputHexControls.Reverse();
@@ -470,7 +470,7 @@ namespace SPICE3Config
         public void Refresh()
         {
             // Rebuilding queries the card again for the pin count, the directions and the values,
-            // and the auto-refresh checkbox is recreated unchecked.
+            // and the auto-refresh checkbox is recreated showing whether the timer runs.
             buildUI();
         }
     }
