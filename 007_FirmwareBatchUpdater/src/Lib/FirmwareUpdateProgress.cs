@@ -36,10 +36,10 @@ namespace FirmwareBatchUpdater.Lib
             get => _ReceivedPercent;
             set => Set(ref _ReceivedPercent, value);
         }
-        private string _IsFirmwareFileName;
+        private string _FirmwareFileName;
         public string FirmwareFileName {
-            get => _IsFirmwareFileName;
-            private set => Set(ref _IsFirmwareFileName, value);
+            get => _FirmwareFileName;
+            private set => Set(ref _FirmwareFileName, value);
         }
 
         public enum UpdateStatus {
