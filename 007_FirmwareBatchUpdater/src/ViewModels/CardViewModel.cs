@@ -533,7 +533,7 @@ namespace FirmwareBatchUpdater.ViewModels
         {
           // Breaks after one attempt whatever the outcome; a failed or skipped login is not
           // retried on another address.
-          var session = await LoginAsync(ip).ConfigureAwait(false);
+          await LoginAsync(ip).ConfigureAwait(false);
 
           break;
         }

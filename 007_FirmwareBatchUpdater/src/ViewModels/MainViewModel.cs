@@ -127,7 +127,7 @@ namespace FirmwareBatchUpdater.ViewModels
                     Message = $"Cannot use incompatible firmware \"{filename}\"";
                     // Clears the stored path back to null after the earlier Set stored the
                     // rejected one, so a rejected file never stays selected.
-                    Set(ref _FirmwarePath, (string)null);
+                    Set(ref _FirmwarePath, null);
                     IsOpeningFirmware = false;
                     return;
                 }
