@@ -8,8 +8,6 @@ using System.Windows;
 
 using MathNet.Numerics.Interpolation;
 
-using MError = System.Windows.MessageBox;
-
 namespace SPICE3PowerCalibrator
 {
     /// <summary>
@@ -191,7 +189,7 @@ namespace SPICE3PowerCalibrator
 
         // Kept apart from OpenFile, so reading a file loads no WPF assembly until a notice is shown.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        static void ShowNotice(string text, string caption) => MError.Show(text, caption);
+        static void ShowNotice(string text, string caption) => MessageBox.Show(text, caption);
 
         public void Save(string fileName)
         {
