@@ -125,10 +125,10 @@ namespace SPICE3PowerCalibrator
             Identity = identity;
             if (Settings.Default.Actual != "" && Settings.Default.Target != "")
             {
-                var arch = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+                var versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
                 // When the running file version is 1.1 or lower, commas in stored values are read
                 // as decimal points before invariant parsing, so "1,5" becomes 1.5.
-                var updateCulture = arch.FileMajorPart == 1 && arch.FileMinorPart <= 1;
+                var updateCulture = versionInfo.FileMajorPart == 1 && versionInfo.FileMinorPart <= 1;
                 var actual = Settings.Default.Actual.Split('|').Select(s => double.Parse(updateCulture ? s.Replace(',', '.') : s, CultureInfo.InvariantCulture)).ToArray();
                 var target = Settings.Default.Target.Split('|').Select(s => double.Parse(updateCulture ? s.Replace(',', '.') : s, CultureInfo.InvariantCulture)).ToArray();
                 // Stored points replace the reset data only when both lists are non-empty and of
