@@ -322,7 +322,7 @@ namespace SPICE3PowerCalibrator
 
                 // Vertical lines run up to the topmost horizontal line. For example, nx 5 and ny 7
                 // give 1024*6/4 = 1536 units.
-                var x = 1024d * (ny - 1) / (nx - 1);
+                var top = 1024d * (ny - 1) / (nx - 1);
 
                 for (var i = 0; i < nx; i++)
                 {
@@ -331,7 +331,7 @@ namespace SPICE3PowerCalibrator
                         X1 = 1024d / (nx - 1) * i,
                         X2 = 1024d / (nx - 1) * i,
                         Y1 = i == 0 ? -15 : 0,
-                        Y2 = x,
+                        Y2 = top,
                         StrokeThickness = 2,
                         Stroke = i == 0 ? strokeThick : strokeThin,
                     };
