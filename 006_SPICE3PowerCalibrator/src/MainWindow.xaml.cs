@@ -596,10 +596,8 @@ namespace SPICE3PowerCalibrator
             Settings.Default.PowerScaleMax = _powerCalibrator.PowerScaleMax;
             // Uses the '|' separator and the invariant culture, which is what the constructor
             // parses on the next start.
-            var stringActual = string.Join("|", actual.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
-            Settings.Default.Actual = stringActual;
-            var stringTarget = string.Join("|", target.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
-            Settings.Default.Target = stringTarget;
+            Settings.Default.Actual = string.Join("|", actual.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
+            Settings.Default.Target = string.Join("|", target.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
             Settings.Default.Save();
 
             _powerCalibrator.Save(fileName);

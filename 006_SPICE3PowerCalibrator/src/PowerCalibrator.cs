@@ -254,8 +254,7 @@ namespace SPICE3PowerCalibrator
             _valuesOut = InvertCurve(valueOut);
             for (int i = 0; i < _valuesOut.Length; i++)
             {
-                Point point = new Point(i, (_valuesOut[i] / _maxValue) * 1024);
-                CurveResultPoints.Add(point);
+                CurveResultPoints.Add(new Point(i, (_valuesOut[i] / _maxValue) * 1024));
             }
             foreach (var measurement in Measurements)
             {
