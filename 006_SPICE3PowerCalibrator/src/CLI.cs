@@ -22,10 +22,10 @@ namespace SPICE3PowerCalibrator
                         calibrator.PowerScaleMin = opt.ScaleMin;
                         calibrator.PowerScaleMax = opt.ScaleMax;
                         calibrator.NominalPower = opt.NominalPower;
-                        var actual = opt.Actual.ToArray<double>();
+                        var actual = opt.Actual.ToArray();
                         // With no targets, only the Actual values are set. The indexing below
                         // relies on ResetData leaving actual.Length entries.
-                        if (opt.Target == null || opt.Target.Count<double>() == 0)
+                        if (opt.Target == null || opt.Target.Count() == 0)
                         {
                             // Target is 1:1, thus only Actual must be in args
                             calibrator.ResetData(actual.Length);
@@ -37,7 +37,7 @@ namespace SPICE3PowerCalibrator
                         else
                         {
                             // Both Actual and Target is in args
-                            var target = opt.Target.ToArray<double>();
+                            var target = opt.Target.ToArray();
                             // On a mismatch the lambda returns before Save, so no file is written
                             // and status stays 1.
                             if (actual.Length != target.Length)
