@@ -125,10 +125,10 @@ namespace SPICE3PowerCalibrator
             Identity = identity;
             if (Settings.Default.Actual != "" && Settings.Default.Target != "")
             {
-                var arch = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+                var versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
                 // When the running file version is 1.1 or lower, commas in stored values are read
                 // as decimal points before invariant parsing, so "1,5" becomes 1.5.
-                var updateCulture = arch.FileMajorPart == 1 && arch.FileMinorPart <= 1;
+                var updateCulture = versionInfo.FileMajorPart == 1 && versionInfo.FileMinorPart <= 1;
                 var actual = Settings.Default.Actual.Split('|').Select(s => double.Parse(updateCulture ? s.Replace(',', '.') : s, CultureInfo.InvariantCulture)).ToArray();
                 var target = Settings.Default.Target.Split('|').Select(s => double.Parse(updateCulture ? s.Replace(',', '.') : s, CultureInfo.InvariantCulture)).ToArray();
                 // Stored points replace the reset data only when both lists are non-empty and of
@@ -322,7 +322,7 @@ namespace SPICE3PowerCalibrator
 
                 // Vertical lines run up to the topmost horizontal line. For example, nx 5 and ny 7
                 // give 1024*6/4 = 1536 units.
-                var x = 1024d * (ny - 1) / (nx - 1);
+                var top = 1024d * (ny - 1) / (nx - 1);
 
                 for (var i = 0; i < nx; i++)
                 {
@@ -331,7 +331,7 @@ namespace SPICE3PowerCalibrator
                         X1 = 1024d / (nx - 1) * i,
                         X2 = 1024d / (nx - 1) * i,
                         Y1 = i == 0 ? -15 : 0,
-                        Y2 = x,
+                        Y2 = top,
                         StrokeThickness = 2,
                         Stroke = i == 0 ? strokeThick : strokeThin,
                     };
@@ -596,10 +596,8 @@ namespace SPICE3PowerCalibrator
             Settings.Default.PowerScaleMax = _powerCalibrator.PowerScaleMax;
             // Uses the '|' separator and the invariant culture, which is what the constructor
             // parses on the next start.
-            var stringActual = string.Join("|", actual.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
-            Settings.Default.Actual = stringActual;
-            var stringTarget = string.Join("|", target.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
-            Settings.Default.Target = stringTarget;
+            Settings.Default.Actual = string.Join("|", actual.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
+            Settings.Default.Target = string.Join("|", target.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToArray());
             Settings.Default.Save();
 
             _powerCalibrator.Save(fileName);
