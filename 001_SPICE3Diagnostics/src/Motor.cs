@@ -269,8 +269,8 @@ namespace SPICE3Diagnostics
     private async void btnSetR3_Click(object sender, RoutedEventArgs e)
     {
       this.Client.Motor.MoveRel(MotorAxis.Axis_3, AxisR3);
-      MotorAxis? red = null;
-      await Task.Run(() => _Client.Motor.WaitForMoveDone(out red, 30000));
+      MotorAxis? doneAxis = null;
+      await Task.Run(() => _Client.Motor.WaitForMoveDone(out doneAxis, 30000));
     }
 
     private void btnSetR_Click(object sender, RoutedEventArgs e)

@@ -357,7 +357,7 @@ namespace SPICE3Diagnostics
 
         private void btnSet_Click(object sender, RoutedEventArgs e)
         {
-            int headNo = 0;
+            int listID = 0;
 
             // Magnification is appended only for four-dimension heads. Otherwise M is ignored.
             int dimensions = ScannerConfig.GetDimensions(_Client.Scanner.GetConfig().HeadFormat);
@@ -369,8 +369,8 @@ namespace SPICE3Diagnostics
 
             commandList.AppendJumpAbs(X, Y, Z);
 
-            _Client.List.Set(headNo, commandList, false, -1);
-            _Client.List.Execute(headNo);
+            _Client.List.Set(listID, commandList, false, -1);
+            _Client.List.Execute(listID);
 
             int? doneListID;
             // This blocks the UI thread until a list reports done. The returned id is not used.
@@ -442,15 +442,15 @@ namespace SPICE3Diagnostics
         {
             // The list runs under _laserOffId, so onListDone hides the label once the pulses and
             // the trailing laser-off finish.
-            int headNo = _laserOffId; ;
+            int listID = _laserOffId;
 
             CommandList commandList = new CommandList();
 
             commandList.AppendLaserOn(Pulses, true);
             commandList.AppendLaserOff();
 
-            _Client.List.Set(headNo, commandList, false, -1);
-            _Client.List.Execute(headNo);
+            _Client.List.Set(listID, commandList, false, -1);
+            _Client.List.Execute(listID);
 
             lblLaserActive.Visibility = Visibility.Visible;
         }
@@ -461,14 +461,14 @@ namespace SPICE3Diagnostics
         /// </summary>
         private void btnLaserOn_Click(object sender, RoutedEventArgs e)
         {
-            int headNo = 0;
+            int listID = 0;
 
             CommandList commandList = new CommandList();
 
             commandList.AppendLaserOn();
 
-            _Client.List.Set(headNo, commandList, false, -1);
-            _Client.List.Execute(headNo);
+            _Client.List.Set(listID, commandList, false, -1);
+            _Client.List.Execute(listID);
 
             lblLaserActive.Visibility = Visibility.Visible;
         }
@@ -477,14 +477,14 @@ namespace SPICE3Diagnostics
         {
             // Running under _laserOffId lets onListDone clear the active label when this list
             // completes.
-            int headNo = _laserOffId;
+            int listID = _laserOffId;
 
             CommandList commandList = new CommandList();
 
             commandList.AppendLaserOff();
 
-            _Client.List.Set(headNo, commandList, false, -1);
-            _Client.List.Execute(headNo);
+            _Client.List.Set(listID, commandList, false, -1);
+            _Client.List.Execute(listID);
         }
 
         private void btnAbort_Click(object sender, RoutedEventArgs e)
