@@ -37,13 +37,11 @@ namespace ScannerConfig
             {
                 try
                 {
-                    byte[] response = api.TransceiveObnelin(settings.Head, settings.Axis, payload, settings.TimeoutMilliseconds);
-                    return response;
+                    return api.TransceiveObnelin(settings.Head, settings.Axis, payload, settings.TimeoutMilliseconds);
                 }
                 catch (RpcRemoteException ex)
                 {
-                    var innerEx = ex.InnerException;
-                    if (innerEx.GetType() == typeof(TimeoutException))
+                    if (ex.InnerException.GetType() == typeof(TimeoutException))
                     {
                         if (numberOfTries + 1 == settings.NumTries) { throw ex; }
                     }
@@ -63,8 +61,7 @@ namespace ScannerConfig
             // Index goes out little-endian, followed by only the low byte of SubIndex.
             // Address(0x2204, 0x01) gives { 0x80, 0x04, 0x22, 0x01 }, and ReadBytes then replaces
             // the first byte with 0x40.
-            byte[] header = new byte[] { 0x80, (byte)((info.Index >> 0) & 0xFF), (byte)((info.Index >> 8) & 0xFF), (byte)((info.SubIndex >> 0) & 0xFF) };
-            return header;
+            return new byte[] { (byte)ScannerCommunicationStatus.CCS_ABORT, (byte)((info.Index >> 0) & 0xFF), (byte)((info.Index >> 8) & 0xFF), (byte)((info.SubIndex >> 0) & 0xFF) };
         }
 
         /// <summary>
@@ -77,7 +74,7 @@ namespace ScannerConfig
             if (answer.Length < header.Length) { throw new ScannerCommunicationException("Received message length is too short to contain a header"); }
             if (header[1] != answer[1] || header[2] != answer[2]) { throw new ScannerCommunicationException("Received message has unmatched RL index"); }
             if (header[3] != answer[3]) { throw new ScannerCommunicationException("Received message has unmatched RL subindex"); }
-            if (answer[0] == 0x80)
+            if (answer[0] == (byte)ScannerCommunicationStatus.SCS_ABORT)
             {
                 if (answer.Length < 8)
                 {
@@ -91,7 +88,7 @@ namespace ScannerConfig
         {
             // Accepts only the four read reply codes that the count overload maps to 1, 2, 4 and 8
             // byte payloads.
-            if (answer[0] != 0x4F && answer[0] != 0x4B && answer[0] != 0x43 && answer[0] != 0x42)
+            if (answer[0] != (byte)ScannerCommunicationStatus.SCS_EPX_READ_BYTE && answer[0] != (byte)ScannerCommunicationStatus.SCS_EPX_READ_WORD && answer[0] != (byte)ScannerCommunicationStatus.SCS_EPX_READ_DWORD && answer[0] != (byte)ScannerCommunicationStatus.SCS_EPX_READ_VARLEN)
             {
                 throw new ScannerCommunicationException(String.Format("Received message does not contain read header: {0:x}", answer[0]));
             }
@@ -100,7 +97,7 @@ namespace ScannerConfig
         static byte[] ReadBytes(ScannerCommunicationAPI api, ScannerCommunicationSettings settings, Address address)
         {
             byte[] header = BuildAbortHeader(address);
-            header[0] = 0x40; // Override with read command
+            header[0] = (byte)ScannerCommunicationStatus.CCS_EPX_READ; // Override with read command
             var response = Transceive(api, settings, header);
             // Must run before CheckForHeader so that an 0x80 error reply is reported as an error
             // rather than as a missing read header.
@@ -136,13 +133,13 @@ namespace ScannerConfig
             switch (count)
             {
                 case 0x01:
-                    return ReadBytes(api, settings, address, 0x4F, 1);
+                    return ReadBytes(api, settings, address, (byte)ScannerCommunicationStatus.SCS_EPX_READ_BYTE, 1);
                 case 0x02:
-                    return ReadBytes(api, settings, address, 0x4B, 2);
+                    return ReadBytes(api, settings, address, (byte)ScannerCommunicationStatus.SCS_EPX_READ_WORD, 2);
                 case 0x04:
-                    return ReadBytes(api, settings, address, 0x43, 4);
+                    return ReadBytes(api, settings, address, (byte)ScannerCommunicationStatus.SCS_EPX_READ_DWORD, 4);
                 case 0x08:
-                    return ReadBytes(api, settings, address, 0x42, 8);
+                    return ReadBytes(api, settings, address, (byte)ScannerCommunicationStatus.SCS_EPX_READ_VARLEN, 8);
                 default:
                     throw new ScannerCommunicationException(String.Format("Invalid read payload length request {0} bytes, possible are 1, 2, 4 or 8 bytes", count));
             }
