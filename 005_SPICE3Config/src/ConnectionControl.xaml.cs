@@ -55,8 +55,7 @@ public partial class ConnectionControl : UserControl
                 foreach (var x in Properties.Settings.Default.LastUsedCards.Split(';'))
                 {
                     var t = x.Split('|');
-                    var n = new SPICE3Config.CardInfo(new OBNELIN.SPICE3.ClientLib.CardInfo(IPAddress.Parse(t[1]), t[0]));
-                    _LastUsedCards.Add((OBNELIN.SPICE3.ClientLib.CardInfo)n);
+                    _LastUsedCards.Add(new SPICE3Config.CardInfo(new OBNELIN.SPICE3.ClientLib.CardInfo(IPAddress.Parse(t[1]), t[0])));
                 }
             }
             catch
@@ -155,8 +154,7 @@ public partial class ConnectionControl : UserControl
         if (!int.TryParse(txtFromSerialNumber.Text, out from)) from = 1;
         if (!int.TryParse(txtToSerialNumber.Text, out to)) to = 100;
 
-        var args = Tuple.Create(usePingMethod, from, to);
-        w.RunWorkerAsync(args);
+        w.RunWorkerAsync(Tuple.Create(usePingMethod, from, to));
     }
 
     /// <summary>
@@ -213,11 +211,11 @@ public partial class ConnectionControl : UserControl
         // A discovery failure is shown on the UI thread after the buttons are re-enabled and
         // the combo box is cleared, so the control stays usable; the worker has no completion
         // handler that would report an exception thrown here.
-        Exception? ex1 = e.Result as Exception;
-        if(ex1 is not null)
+        Exception? error = e.Result as Exception;
+        if(error is not null)
         {
             cmbCards.ItemsSource = null;
-            MessageBox.Show(ex1.ToString(), "ERROR");
+            MessageBox.Show(error.ToString(), "ERROR");
             return;
         }
 
@@ -326,8 +324,7 @@ public partial class ConnectionControl : UserControl
         while (_LastUsedCards.Count > 10)
             _LastUsedCards.RemoveAt(_LastUsedCards.Count - 1);
 
-        var d = string.Join(";", _LastUsedCards.Select(x => string.Format("{0}|{1}", x.SerialNumber, x.IP)));
-        Properties.Settings.Default.LastUsedCards = d;
+        Properties.Settings.Default.LastUsedCards = string.Join(";", _LastUsedCards.Select(x => string.Format("{0}|{1}", x.SerialNumber, x.IP)));
         Properties.Settings.Default.Save();
     }
 
@@ -347,24 +344,16 @@ public partial class ConnectionControl : UserControl
             return;
         }
 
-        CardInfo cardinfo;
         // A typed entry that does not match an item leaves SelectedItem as something other than
         // CardInfo, so the text is used as the hostname.
-        if (cmbCards.SelectedItem is CardInfo card1)
-        {
-            cardinfo = card1;
-        }
-        else
-        {
-            cardinfo = null;
-        }
+        CardInfo cardinfo = cmbCards.SelectedItem as CardInfo;
 
 
         try
         {
             if (cardinfo != null)
             {
-                this.Connect((OBNELIN.SPICE3.ClientLib.CardInfo)cardinfo);
+                this.Connect(cardinfo);
             }
             else
             {
