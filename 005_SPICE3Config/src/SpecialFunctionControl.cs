@@ -16,7 +16,7 @@ namespace SPICE3Config
     /// </summary>
     public class SpecialFunctionControl : UserControl
     {
-        public new ClientAPI Client
+        public ClientAPI Client
         {
             get { return _Client; }
             set

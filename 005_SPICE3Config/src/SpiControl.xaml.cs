@@ -16,7 +16,7 @@ namespace SPICE3Config
         /// Without a connected client the current Config is kept and only the button state changes.
         /// Otherwise the card's config replaces it.
         /// </summary>
-        public new ClientAPI Client
+        public ClientAPI Client
         {
             get { return _Client; }
             set
