@@ -114,7 +114,7 @@ namespace SPICE3Config
                     int col = 0;
                     bool isLocked = false;
 
-                    Label n = new Label { Content = "Not connected to card.", HorizontalContentAlignment = HorizontalAlignment.Left, Foreground = Brushes.Blue, BorderThickness = new Thickness(1, 1, 1, 1), BorderBrush = Brushes.Black };
+                    Label label = new Label { Content = "Not connected to card.", HorizontalContentAlignment = HorizontalAlignment.Left, Foreground = Brushes.Blue, BorderThickness = new Thickness(1, 1, 1, 1), BorderBrush = Brushes.Black };
 
                     // Eight rows for status, enable, config version, name, card ID, vendor ID,
                     // board version and FPGA version; an auto-configured adapter has no enable
@@ -128,25 +128,25 @@ namespace SPICE3Config
                         if (hasAutoConfig)
                         {
                             rowCount--;
-                            n.Content = String.Format("Found an auto-configured adapter on {0}", _Port.Value);
+                            label.Content = String.Format("Found an auto-configured adapter on {0}", _Port.Value);
                             // In factory mode a detected or selected adapter is the expected state
                             // and shows green; outside factory mode it is red, and "no adapter"
                             // reverses the colours.
-                            n.Foreground = factoryMode ? Brushes.Green : Brushes.Red;
+                            label.Foreground = factoryMode ? Brushes.Green : Brushes.Red;
                             // Outside factory mode a board whose vendor ID matches the one the
                             // programmer reports is locked against editing.
                             isLocked = AdapterProgrammer.GetObnelinVendorID(_Client) == _AdapterConfig.VendorID && !factoryMode;
                         }
                         else if (_Client.AdapterBoard.Enabled(_Port.Value) && _Client.AdapterBoard.Valid(_Port.Value))
                         {
-                            n.Content = String.Format("Adapter selected by user. Adapter status on {0} is unknown.", _Port.Value);
-                            n.Foreground = factoryMode ? Brushes.Green : Brushes.Red;
+                            label.Content = String.Format("Adapter selected by user. Adapter status on {0} is unknown.", _Port.Value);
+                            label.Foreground = factoryMode ? Brushes.Green : Brushes.Red;
                             isLocked = AdapterProgrammer.GetObnelinVendorID(_Client) == _AdapterConfig.VendorID && !factoryMode;
                         }
                         else
                         {
-                            n.Content = String.Format("No adapter enabled on {0}", _Port.Value);
-                            n.Foreground = factoryMode ? Brushes.Red : Brushes.Green;
+                            label.Content = String.Format("No adapter enabled on {0}", _Port.Value);
+                            label.Foreground = factoryMode ? Brushes.Red : Brushes.Green;
                         }
                     }
 
@@ -160,18 +160,18 @@ namespace SPICE3Config
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(100, GridUnitType.Star), MinWidth = 100 });
 
-                    Grid.SetRow(n, row);
-                    Grid.SetColumn(n, col);
-                    Grid.SetColumnSpan(n, 3);
-                    grid.Children.Add(n);
+                    Grid.SetRow(label, row);
+                    Grid.SetColumn(label, col);
+                    Grid.SetColumnSpan(label, 3);
+                    grid.Children.Add(label);
 
                     if (!hasAutoConfig)
                     {
                         row++;
-                        n = new Label { Content = "Enable" };
-                        Grid.SetRow(n, row);
-                        Grid.SetColumn(n, 0);
-                        grid.Children.Add(n);
+                        label = new Label { Content = "Enable" };
+                        Grid.SetRow(label, row);
+                        Grid.SetColumn(label, 0);
+                        grid.Children.Add(label);
 
                         bool isEnabled = (_Client != null) && _Client.Connected && _Port.HasValue && _Client.AdapterBoard.Enabled(_Port.Value);
                         CheckBox enableCb = new CheckBox { IsChecked = isEnabled, Margin = new Thickness(0, 5, 0, 0) };
@@ -212,22 +212,22 @@ namespace SPICE3Config
         {
             int col = 0;
 
-            Label n;
-            n = new Label { Content = "Config Version" };
-            Grid.SetRow(n, rowOffset);
-            Grid.SetColumn(n, col);
-            grid.Children.Add(n);
+            Label label;
+            label = new Label { Content = "Config Version" };
+            Grid.SetRow(label, rowOffset);
+            Grid.SetColumn(label, col);
+            grid.Children.Add(label);
             col++;
-            n = new Label { Content = String.Format("{0}", _AdapterConfig.ConfigVersion) };
-            Grid.SetRow(n, rowOffset);
-            Grid.SetColumn(n, col);
-            grid.Children.Add(n);
+            label = new Label { Content = String.Format("{0}", _AdapterConfig.ConfigVersion) };
+            Grid.SetRow(label, rowOffset);
+            Grid.SetColumn(label, col);
+            grid.Children.Add(label);
             col--;
             rowOffset++;
-            n = new Label { Content = "Adapter Name" };
-            Grid.SetRow(n, rowOffset);
-            Grid.SetColumn(n, col);
-            grid.Children.Add(n);
+            label = new Label { Content = "Adapter Name" };
+            Grid.SetRow(label, rowOffset);
+            Grid.SetColumn(label, col);
+            grid.Children.Add(label);
             col++;
 
             List<String> nameList = new List<String>();
@@ -263,15 +263,15 @@ namespace SPICE3Config
             col++;
             if (cb.IsEnabled)
             {
-                n = new Label { Content = "Select only a connected adapter!" };
+                label = new Label { Content = "Select only a connected adapter!" };
             }
             else
             {
-                n = new Label { };
+                label = new Label { };
             }
-            Grid.SetRow(n, rowOffset);
-            Grid.SetColumn(n, col);
-            grid.Children.Add(n);
+            Grid.SetRow(label, rowOffset);
+            Grid.SetColumn(label, col);
+            grid.Children.Add(label);
             col--;
             rowOffset++;
 
@@ -282,11 +282,11 @@ namespace SPICE3Config
             {
                 // Fills the vendor ID with a fixed value and rebuilds, which drops unsaved edits
                 // made in other fields still focused.
-                Button n2 = new Button { Content = "OBNELIN", IsEnabled = true, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
-                n2.Click += btnObnelinID_Click;
-                Grid.SetRow(n2, rowOffset);
-                Grid.SetColumn(n2, 2);
-                grid.Children.Add(n2);
+                Button btnObnelin = new Button { Content = "OBNELIN", IsEnabled = true, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
+                btnObnelin.Click += btnObnelinID_Click;
+                Grid.SetRow(btnObnelin, rowOffset);
+                Grid.SetColumn(btnObnelin, 2);
+                grid.Children.Add(btnObnelin);
             }
             rowOffset++;
             addAdapterConfigItem(grid, rowOffset, "Board Version", _AdapterConfig.BoardVersion, isLocked, TextBox_BoardVersion);
@@ -331,25 +331,25 @@ namespace SPICE3Config
         private void addAdapterConfigItem(Grid grid, int row, String labelName, UInt32 value, bool isLocked, System.Windows.DependencyPropertyChangedEventHandler handle)
         {
             int col = 0;
-            Label n3 = new Label { Content = labelName };
-            Grid.SetRow(n3, row);
-            Grid.SetColumn(n3, col);
-            grid.Children.Add(n3);
+            Label label = new Label { Content = labelName };
+            Grid.SetRow(label, row);
+            Grid.SetColumn(label, col);
+            grid.Children.Add(label);
             col++;
-            TextBox n4;
+            TextBox tb;
             // Values are shown as eight hex digits, e.g. 0x524C shows as 0x0000524C.
-            n4 = new TextBox { Text = String.Format("0x{0:X8}", value) };
+            tb = new TextBox { Text = String.Format("0x{0:X8}", value) };
             if (isLocked)
             {
-                n4.IsReadOnly = true;
-                n4.Background = grid.Background;
+                tb.IsReadOnly = true;
+                tb.Background = grid.Background;
             }
             // The handler runs on both gaining and losing keyboard focus, so a value is parsed and
             // normalised each time focus moves in or out.
-            n4.IsKeyboardFocusedChanged += handle;
-            Grid.SetRow(n4, row);
-            Grid.SetColumn(n4, col);
-            grid.Children.Add(n4);
+            tb.IsKeyboardFocusedChanged += handle;
+            Grid.SetRow(tb, row);
+            Grid.SetColumn(tb, col);
+            grid.Children.Add(tb);
         }
 
         private void btnObnelinID_Click(object sender, RoutedEventArgs e)
@@ -421,16 +421,16 @@ namespace SPICE3Config
 
         private UInt32 convertText(String s)
         {
-            String s2 = s.Trim();
+            String trimmed = s.Trim();
             // A case-insensitive 0x prefix means hex, e.g. "0X1f" gives 31; anything else is
             // parsed as decimal, so "10" gives 10. Empty, negative or over 32 bit input throws.
-            if (s2.StartsWith("0x", true, System.Globalization.CultureInfo.InvariantCulture))
+            if (trimmed.StartsWith("0x", true, System.Globalization.CultureInfo.InvariantCulture))
             {
-                return Convert.ToUInt32(s2.Substring(2), 16);
+                return Convert.ToUInt32(trimmed.Substring(2), 16);
             }
             else
             {
-                return Convert.ToUInt32(s2);
+                return Convert.ToUInt32(trimmed);
             }
         }
 
