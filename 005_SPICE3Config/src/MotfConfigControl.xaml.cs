@@ -88,12 +88,12 @@ namespace SPICE3Config
         {
             if (ModuleChanged != null)
             {
-                ComboBox sourceSelectionBox = sender as ComboBox;
-                if (sourceSelectionBox != null && sourceSelectionBox.SelectedValue != null)
+                ComboBox moduleSelectionBox = sender as ComboBox;
+                if (moduleSelectionBox != null && moduleSelectionBox.SelectedValue != null)
                 {
                     // Module items are boxed ints added by cmbSource_SelectionChanged, so this
                     // unboxing cast relies on that.
-                    int moduleIndex = (int)sourceSelectionBox.SelectedValue;
+                    int moduleIndex = (int)moduleSelectionBox.SelectedValue;
                     ModuleChanged(this, new GenericEventArgs<int>(moduleIndex));
                 }
             }
