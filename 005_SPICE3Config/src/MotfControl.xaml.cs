@@ -37,8 +37,8 @@ namespace SPICE3Config
             // Subscribe to the control's events
             MainEncoderConfig.ModuleChanged += MainEncoderConfig_ModuleChanged;
             MainEncoderConfig.SourceChanged += MainEncoderConfig_SourceChanged;
-            CompensationEncoderConfig.ModuleChanged += CompensationModuleConfig_ModuleChanged;
-            CompensationEncoderConfig.SourceChanged += CompensationModuleConfig_SourceChanged;
+            CompensationEncoderConfig.ModuleChanged += CompensationEncoderConfig_ModuleChanged;
+            CompensationEncoderConfig.SourceChanged += CompensationEncoderConfig_SourceChanged;
 
             refreshUI();
         }
@@ -137,13 +137,13 @@ namespace SPICE3Config
         private void MainEncoderConfig_ModuleChanged(object sender, GenericEventArgs<int> e)
         { MainEncoderDebug.ModuleID = e.Data; MainEncoderDebug.RefreshUI(); }
 
-        private void CompensationModuleConfig_ModuleChanged(object sender, GenericEventArgs<int> e)
+        private void CompensationEncoderConfig_ModuleChanged(object sender, GenericEventArgs<int> e)
         { CompensationEncoderDebug.ModuleID = e.Data; CompensationEncoderDebug.RefreshUI(); }
 
         private void MainEncoderConfig_SourceChanged(object sender, GenericEventArgs<MotfSourceType> e)
         { MainEncoderDebug.SourceType = e.Data; MainEncoderDebug.RefreshUI(); }
 
-        private void CompensationModuleConfig_SourceChanged(object sender, GenericEventArgs<MotfSourceType> e)
+        private void CompensationEncoderConfig_SourceChanged(object sender, GenericEventArgs<MotfSourceType> e)
         { CompensationEncoderDebug.SourceType = e.Data; CompensationEncoderDebug.RefreshUI(); }
     }
 }
