@@ -260,7 +260,7 @@ namespace SPICE3Config
     private void btnOK_Click(object sender, RoutedEventArgs e)
     {
       // Only the sections are checked here; an empty port selection is still accepted.
-      if (0 == getSections())
+      if (ConfigSections.None == getSections())
       {
         MessageBox.Show("Provided selection is empty. Please select at least one section...", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
         return;
