@@ -535,16 +535,16 @@ namespace SPICE3Config
             // one box leaves the others ticking.
             if (_Timer.IsEnabled)
             {
-                bool a = false;
+                bool anyAutoRefresh = false;
                 foreach (var item in _autoRefresh)
                 {
                     if (item.Value)
                     {
-                        a = true;
+                        anyAutoRefresh = true;
                         break;
                     }
                 }
-                if (!a)
+                if (!anyAutoRefresh)
                 {
                     _Timer.IsEnabled = false;
                 }
